@@ -1,0 +1,12 @@
+namespace Cydarel
+{
+	/// <summary>
+	/// Ways an incoming file transfer is requested.
+	/// </summary>
+	internal enum FileReceiveMode
+	{
+		FilePath,
+		Get,
+		Post
+	}
+}

@@ -1,0 +1,14 @@
+namespace PppNet
+{
+   //-------------------------------------------------------------------
+   public enum PppState
+   {
+      Init,
+      Opening,
+      PowerUp,
+      Command,
+      Data,
+      Closing,
+      Closed
+   } ;
+}

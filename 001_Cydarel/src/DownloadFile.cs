@@ -4,7 +4,6 @@ namespace Cydarel
     using System.Windows.Forms;
     using System.Xml.XPath;
 
-    using Helper;
     using log4net;
     using PppNet;
     using System.Windows.Forms.Design;

@@ -474,7 +474,7 @@ namespace Cydarel
                             }
                             else
                             {
-                                PppNet.Ppp.UseSingleWindow |= baf.IsValid;
+                                Ppp.UseSingleWindow |= baf.IsValid;
                                 soapBody = SOAPStringStatusOK(_cmd);
                                 
                                 string testfile = baf.GetTestFile;
@@ -649,9 +649,9 @@ namespace Cydarel
                             bool isWindow;
                             if (node != null && bool.TryParse(node.InnerText, out isWindow))
                             {
-                                PppNet.Ppp.UseSingleWindow = isWindow;
+                                Ppp.UseSingleWindow = isWindow;
                             }
-                            soapBody = SOAPStringStatusOK(_cmd, PppNet.Ppp.UseSingleWindow.ToString());
+                            soapBody = SOAPStringStatusOK(_cmd, Ppp.UseSingleWindow.ToString());
                             break;
 
                         default:

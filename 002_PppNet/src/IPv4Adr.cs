@@ -26,6 +26,14 @@ namespace PppNet
         {
             // IPAddress(long) takes the address with its first octet in the low byte.
             get { return new System.Net.IPAddress(ip); }
+            set
+            {
+                byte[] b = value.GetAddressBytes();
+                for (int i = 0; i < 4; i++)
+                {
+                    u8[i] = b[i];
+                }
+            }
         }
     }
 }

@@ -758,21 +758,21 @@ namespace PppNet
 			 * Assume chars are received in order, so unframe them.
 			 */
 
-			if (ch == PppMC.PPP_FLAG)
+			if (ch == PppMC.PppFlag)
 			{
 				int cnt = ppp.RxBufferWi;
 				ppp.RxBufferWi = 0;
 				if (cnt > 3)
-				{	ppp.RxDataEnd = cnt - PppMC.PPP_FCS_SIZE;
+				{	ppp.RxDataEnd = cnt - PppMC.PppFcsSize;
 
 					ushort recdFcs;
-					if ((recdFcs = Crc102.PppFcs16(PppMC.PPP_FCS_INIT, ppp.RxBuffer, 0, cnt)) == PppMC.PPP_FCS_GOOD)
+					if ((recdFcs = Crc102.PppFcs16(PppMC.CrcInit, ppp.RxBuffer, 0, cnt)) == PppMC.CrcGood)
 					{
 						PppPacketProcess();				/* Process it */
 					}
 					else
 					{
-						log.ErrorFormat("Packet built, not right fcs16: is {0:x}, should be {1:x}", recdFcs, PppMC.PPP_FCS_GOOD);
+						log.ErrorFormat("Packet built, not right fcs16: is {0:x}, should be {1:x}", recdFcs, PppMC.CrcGood);
 					}
 
 					return true;
@@ -785,7 +785,7 @@ namespace PppNet
 					// dont want log files filled up with errors.
 				}
 			}
-			else if (ch == PppMC.PPP_ESCAPE)
+			else if (ch == PppMC.PppEsc)
 			{
 				ppp.RxEsc = true;
 			}
@@ -796,7 +796,7 @@ namespace PppNet
 				if (ppp.RxEsc)
 				{
 					ppp.RxEsc = false;
-					ch ^= PppMC.PPP_TRANS;
+					ch ^= PppMC.PppXor;
 				}
 				// Bytes past the buffer's capacity are dropped, and the frame keeps building until
 				// the next flag.
@@ -813,10 +813,10 @@ namespace PppNet
 		/// while either option flag is set. The write index moves past one or two bytes.
 		/// </summary>
 		internal void PppEscape(byte ch, byte[] buffer, ref int txBufferWi)
-		{	if (ch == PppMC.PPP_FLAG || ch == PppMC.PPP_ESCAPE ||
+		{	if (ch == PppMC.PppFlag || ch == PppMC.PppEsc ||
 			    (ch < 0x20 && (configuring_JUST_A_CONSTANT || accmTmp_JUST_A_CONSTANT)))
-			{	buffer[txBufferWi++] = PppMC.PPP_ESCAPE;
-				buffer[txBufferWi] = (byte)(ch ^ PppMC.PPP_TRANS);
+			{	buffer[txBufferWi++] = PppMC.PppEsc;
+				buffer[txBufferWi] = (byte)(ch ^ PppMC.PppXor);
 			}
 			else
 			{	buffer[txBufferWi] = ch;
@@ -831,7 +831,7 @@ namespace PppNet
 		internal void PppSendPacket(int protocol, MPData mpData)
 		{
 			// Calculate some lengths
-            ushort			fcs = PppMC.PPP_INITFCS;
+            ushort			fcs = PppMC.CrcInit;
 
 			byte[] outgoingBuffer = new byte[3018];
 			
@@ -840,18 +840,18 @@ namespace PppNet
 			int localLength = 0;
 			int mpLength = 0;
 
-			outgoingBuffer[txBufferWi-1] = PppMC.PPP_FLAG;
+			outgoingBuffer[txBufferWi-1] = PppMC.PppFlag;
 
 			/* Check address/control compression */
-			if (addressCtrlFieldCompression == false || protocol == (int)PppMC.PppProtocol.Lcp)
+			if (addressCtrlFieldCompression == false || protocol == (int)PppMC.PppLcp)
 			{
-				outgoingBuffer[txBufferWi]   = PppMC.PPP_ALLSTATIONS;
-				outgoingBuffer[txBufferWi+1] = PppMC.PPP_UI;
+				outgoingBuffer[txBufferWi]   = PppMC.PppAddr;
+				outgoingBuffer[txBufferWi+1] = PppMC.PppCtrl;
 				localLength += 2;
 			}
 		
 			/* Check protocol compression */
-			if (protocolFieldCompression == false || (protocol == (int)PppMC.PppProtocol.Lcp) || (protocol == (int)PppMC.PppProtocol.Ipcp))
+			if (protocolFieldCompression == false || (protocol == (int)PppMC.PppLcp) || (protocol == (int)PppMC.PppIpcp))
 			{
 				outgoingBuffer[txBufferWi+localLength++] = (byte)(protocol >> 8);
 			}
@@ -895,7 +895,7 @@ namespace PppNet
 			PppEscape((byte)(fcs >> 8), outgoingBuffer, ref index);
 
 
-			outgoingBuffer[index] = PppMC.PPP_FLAG;
+			outgoingBuffer[index] = PppMC.PppFlag;
 
 
 			// Sends from the opening flag through the closing flag at index inclusive, which is
@@ -921,11 +921,11 @@ namespace PppNet
 						ppp.IpV4ProcessIpcp();
 						break;
 
-					case (int)PppMC.PppProtocol.IP:
+					case (int)PppMC.PppIp:
 						ppp.IPv4Response();
 						break;
 
-					case (int)PppMC.PppProtocol.Lcp:
+					case (int)PppMC.PppLcp:
 						PppProcessLcp();
 						break;
 
@@ -972,7 +972,7 @@ namespace PppNet
 
 
 			// And send the package
-			PppSendPacket((int)PppMC.PppProtocol.Lcp, mpData);
+			PppSendPacket((int)PppMC.PppLcp, mpData);
 		}
 
 
@@ -987,7 +987,7 @@ namespace PppNet
 			int n;
 
 			// Check for address and control field
-			if ((ppp.RxBuffer[0] == PppMC.PPP_ALLSTATIONS) && (ppp.RxBuffer[1] == PppMC.PPP_UI))
+			if ((ppp.RxBuffer[0] == PppMC.PppAddr) && (ppp.RxBuffer[1] == PppMC.PppCtrl))
 			{
 				n = 2;
 			}

@@ -120,6 +120,7 @@ namespace PppNet {
     // 2 byte CRC value
     internal const ushort CrcGood = 0xf0b8; // CRC value if CRC calc is good
     internal const ushort CrcInit = 0xffff; // CRC init value
+    internal const int PppFcsSize = 2; // FCS bytes at the end of a frame
 
     /// <summary>
     /// MasterID
@@ -1194,6 +1195,9 @@ namespace PppNet {
       comState = PppState.Init;
       log.DebugFormat("PppMC.ConnectMasterID('{0}', {1}, {2}, {3}) started", portName, speed, autodetect, powerup);
       List<String> portNameList = getPortNameList(portName, autodetect);
+      if (portNameList.Count == 0) {
+        comState = PppState.NoDevice;
+      }
 
       Dictionary<String, Thread> threadDict = new Dictionary<string, Thread>();
       foreach (string port in portNameList) {

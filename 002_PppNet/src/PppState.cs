@@ -5,10 +5,12 @@ namespace PppNet
    {
       Init,
       Opening,
+      Opened,
       PowerUp,
       Command,
       Data,
       Closing,
-      Closed
+      Closed,
+      NoDevice
    } ;
 }

@@ -226,6 +226,17 @@ namespace Cydarel
                         }
                     }
 
+                    // -l <path>: the log goes to that file
+                    if (!String.IsNullOrEmpty(applogFromCmdLine))
+                    {
+                        log4net.Appender.FileAppender appender = new log4net.Appender.FileAppender();
+                        appender.File = applogFromCmdLine;
+                        appender.Layout = new log4net.Layout.PatternLayout("%date [%thread] %-5level %logger - %message%newline");
+                        appender.ActivateOptions();
+                        BasicConfigurator.Configure(appender);
+                        log.InfoFormat("{0} started, log to {1}", ProgNameAndVersion, applogFromCmdLine);
+                    }
+
                     Cfg = new ObvinorCfg(Path.Combine(PatchConfigFileDir, MaidCfgFileName));
 
                     try

@@ -6,6 +6,9 @@ using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 
+// The programs share one display and its tray: one test at a time.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Cydarel.Tests
 {
     /// <summary>
@@ -52,7 +55,10 @@ namespace Cydarel.Tests
                 Device = Start(DeviceExe, "--port " + DevicePort + " " + deviceArgs, Path.GetDirectoryName(DeviceExe));
                 WaitFor(() => Connects(DevicePort), 10000, "device");
             }
-            Program = Start(Path.Combine(Folder, "Cydarel.exe"), string.Format("-p{0} -l {1} {2}", Port, LogFile, args), Folder);
+            // the icon docks only into a tray that is there when the program starts
+            Desktop.StartTray();
+            // -? counts only as the first option
+            Program = Start(Path.Combine(Folder, "Cydarel.exe"), string.Format("{2} -p{0} -l {1}", Port, LogFile, args), Folder);
         }
 
         public string LogFile { get { return Path.Combine(Folder, "cydarel.log"); } }
@@ -142,7 +148,7 @@ namespace Cydarel.Tests
             }
         }
 
-        static bool Connects(int port)
+        public static bool Connects(int port)
         {
             using (var c = new TcpClient())
             {

@@ -1323,7 +1323,7 @@ namespace PppNet {
     }
 
     private unsafe void IPv4IpcpConfiguration(byte id, bool remote) {
-      for(int i = Marshal.SizeOf(typeof(XcpHdr)); i < rxDataEnd-2; i+= 1) {
+      for(int i = Marshal.SizeOf(typeof(XcpHdr)); i <= rxDataEnd - rxData - Marshal.SizeOf(typeof(Ipcp)); i+= 1) {
         Ipcp conf = (Ipcp)StructFromBuffer(typeof(Ipcp), i);
         if (conf.type == 0x03) {
           byte[] ipBuffer = new byte[4];

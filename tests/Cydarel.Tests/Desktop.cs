@@ -49,9 +49,16 @@ namespace Cydarel.Tests
         public static void Answer(string pattern, string keys)
         {
             string id = WaitWindow(pattern);
-            XDo("windowfocus --sync " + id);
-            Thread.Sleep(300);
-            XDo("key " + keys);
+            // a key that comes before the dialog takes input is lost: again until it closes
+            for (int i = 0; Windows(pattern).Contains(id); i++)
+            {
+                if (i == 5)
+                    throw new TimeoutException("Dialog " + pattern + " stays");
+                XDo("windowfocus --sync " + id);
+                Thread.Sleep(300);
+                XDo("key " + keys);
+                Thread.Sleep(700);
+            }
         }
 
         static int[] Geometry(string id)

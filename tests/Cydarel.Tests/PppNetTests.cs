@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.IO.Compression;
 using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
 using System.Xml.Linq;
 using PppNet;
@@ -29,10 +30,22 @@ namespace Cydarel.Tests
             return frame;
         }
 
+        /// <summary>A PppMC on an opened port (the serial stand-in, to a listener that takes what is sent).</summary>
+        static PppMC OpenPpp(out TcpListener device)
+        {
+            device = new TcpListener(IPAddress.Loopback, 0);
+            device.Start();
+            Environment.SetEnvironmentVariable("CYDAREL_SERIAL_PORTS", "COM9=" + ((IPEndPoint)device.LocalEndpoint).Port);
+            var ppp = new PppMC();
+            ppp.Init("COM9", 115200);
+            return ppp;
+        }
+
         [Fact]
         public void FramesAreUnescapedAndCheckedByFcs()
         {
-            var ppp = new PppMC();
+            TcpListener device;
+            var ppp = OpenPpp(out device);
             var lcp = new Lcp(ppp);
             // address, control, a protocol nobody knows, then bytes that need escaping
             byte[] payload = { 0xff, 0x03, 0x12, 0x34, 0x7e, 0x7d, 0x01, 0x20 };
@@ -52,6 +65,25 @@ namespace Cydarel.Tests
             Assert.Equal(payload.Length, ppp.RxDataEnd);
             Assert.Equal(payload, ppp.GetSliceFromRxData(-4, payload.Length));
             lcp.Dispose();
+            device.Stop();
+        }
+
+        [Fact]
+        public void IpcpNakGivesTheLocalAddressWhateverTheFcs()
+        {
+            TcpListener device;
+            var ppp = OpenPpp(out device);
+            var lcp = new Lcp(ppp);
+            for (byte id = 0; id < 40; id++)
+            {
+                // Configure-Nak with the address option 127.0.1.2; some ids give an FCS byte 3
+                byte[] payload = { 0xff, 0x03, 0x80, 0x21, 3, id, 0, 10, 3, 6, 127, 0, 1, 2 };
+                foreach (byte b in Frame(lcp, payload))
+                    lcp.PppReceive(b);
+                Assert.Equal(IPAddress.Parse("127.0.1.2"), ppp.Local);
+            }
+            lcp.Dispose();
+            device.Stop();
         }
 
         [Fact]

@@ -32,12 +32,6 @@ namespace Cydarel.Tests
         public static readonly string ProgramDir = Path.Combine(Root, "001_Cydarel", "bin", Configuration, "net48");
         public static readonly string DeviceExe = Path.Combine(Root, "stubs", "masterid", "bin", Configuration, "net48", "masterid.exe");
 
-        /// <summary>Connected at start: the program dials COM1 as it does by default.</summary>
-        public ProgramFixture() : this("", "", null)
-        {
-            WaitFor(() => Soap("<checkconnection/>").Contains("ok=\"1\""), 30000, "connection");
-        }
-
         /// <param name="args">program options besides -p and -l</param>
         /// <param name="deviceArgs">stand-in options besides --port; null: no device</param>
         /// <param name="prepare">changes to the program folder before the start</param>
@@ -74,6 +68,14 @@ namespace Cydarel.Tests
         public ProgramFixture Ready()
         {
             WaitFor(() => Connects(Port), 30000, "web server");
+            return this;
+        }
+
+        /// <summary>Waits until the link to the unit is up, as checkconnection tells.</summary>
+        public ProgramFixture Connected()
+        {
+            Ready();
+            WaitFor(() => Soap("<checkconnection/>").Contains("ok=\"1\""), 30000, "connection");
             return this;
         }
 
@@ -152,8 +154,15 @@ namespace Cydarel.Tests
         {
             using (var c = new TcpClient())
             {
-                c.Connect(IPAddress.Loopback, port);
-                return true;
+                try
+                {
+                    c.Connect(IPAddress.Loopback, port);
+                    return true;
+                }
+                catch (SocketException)
+                {
+                    return false;
+                }
             }
         }
 

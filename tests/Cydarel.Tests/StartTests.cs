@@ -27,7 +27,7 @@ namespace Cydarel.Tests
             using (var p = new ProgramFixture("-?", null, null))
             {
                 Desktop.Answer("^Cydarel$", "Return");
-                Assert.True(p.Program.WaitForExit(10000));
+                Assert.False(ProgramFixture.Connects(p.Port));
                 Assert.False(File.Exists(p.LogFile));
             }
         }

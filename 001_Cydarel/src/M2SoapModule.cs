@@ -798,6 +798,9 @@ namespace Cydarel
 			if (M2Main.Ppp.IsConnected && M2Main.Downloading)
             {
                 M2Main.DoDisconnect();
+                Thread disconnecting = M2Main.ConnectionThread;
+                if (disconnecting != null)
+                    disconnecting.Join(); // Init refuses to run while the link is still up
 
                 M2Main.ComPort = M2Main.Ppp.Init("reconnect", M2Main.ComSpeed, false, false);
 

@@ -195,6 +195,28 @@ namespace Cydarel.Tests
         }
 
         [Fact]
+        public void CancelDownloadDropsTheLinkAndReconnects()
+        {
+            string big = Path.Combine(Path.GetTempPath(), "big-" + Guid.NewGuid().ToString("N") + ".bin");
+            File.WriteAllBytes(big, new byte[200000]);
+            try
+            {
+                using (var p = new ProgramFixture("", "", null).Connected())
+                {
+                    var download = System.Threading.Tasks.Task.Run(() => p.Soap("<download file=\"" + big + "\"/>"));
+                    ProgramFixture.WaitFor(() => !p.Soap("<progress/>").Contains("done=\"0\""), 20000, "download running");
+                    Assert.Contains("<status ok=\"1\" command=\"canceldownload\"/>", p.Soap("<canceldownload/>"));
+                    Assert.Contains("ok=\"0\"", download.Result);
+                    Assert.Contains("<connection ok=\"1\"", p.Soap("<checkconnection/>"));
+                }
+            }
+            finally
+            {
+                File.Delete(big);
+            }
+        }
+
+        [Fact]
         public void ModeChangeIsSeenAsServiceUnavailable()
         {
             using (var p = new ProgramFixture("", "--busy-ms 8000", null).Connected())

@@ -195,7 +195,7 @@ namespace Cydarel.Tests
         }
 
         [Fact]
-        public void CancelDownloadDropsTheLinkAndReconnects()
+        public async System.Threading.Tasks.Task CancelDownloadDropsTheLinkAndReconnects()
         {
             string big = Path.Combine(Path.GetTempPath(), "big-" + Guid.NewGuid().ToString("N") + ".bin");
             File.WriteAllBytes(big, new byte[200000]);
@@ -206,7 +206,7 @@ namespace Cydarel.Tests
                     var download = System.Threading.Tasks.Task.Run(() => p.Soap("<download file=\"" + big + "\"/>"));
                     ProgramFixture.WaitFor(() => !p.Soap("<progress/>").Contains("done=\"0\""), 20000, "download running");
                     Assert.Contains("<status ok=\"1\" command=\"canceldownload\"/>", p.Soap("<canceldownload/>"));
-                    Assert.Contains("ok=\"0\"", download.Result);
+                    Assert.Contains("ok=\"0\"", await download);
                     Assert.Contains("<connection ok=\"1\"", p.Soap("<checkconnection/>"));
                 }
             }

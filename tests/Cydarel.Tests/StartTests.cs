@@ -97,13 +97,33 @@ namespace Cydarel.Tests
         }
 
         [Fact]
-        public void TerminateBySoapEndsTheProgram()
+        public void TerminateAndCloseuiEndTheProgram()
         {
             using (var p = new ProgramFixture("-n", null, null).Ready())
             {
                 Assert.Contains("ok=\"1\"", p.Soap("<terminate/>"));
                 Assert.True(p.Program.WaitForExit(10000));
             }
+            using (var p = new ProgramFixture("-n", null, dir => File.WriteAllText(Path.Combine(dir, "config-files", "obvinor-cfg.xml"),
+                "<obvinor-cfg><production-test-browser><path>/bin/true</path><args/></production-test-browser>" +
+                "<preferences><terminate-on-closeui>True</terminate-on-closeui></preferences></obvinor-cfg>")).Ready())
+            {
+                Assert.Contains("ok=\"1\"", p.Soap("<config/>"));
+                Assert.Contains("ok=\"1\"", p.Soap("<closeui/>"));
+                Assert.True(p.Program.WaitForExit(10000));
+            }
+        }
+
+        [Fact]
+        public void PortOptionAndAutodetect()
+        {
+            using (var p = new ProgramFixture("-c5", "", null).Ready())
+            {
+                ProgramFixture.WaitFor(() => p.Log().Contains("_ppp.Init returns"), 30000, "connect attempt");
+                Assert.Contains("<connection ok=\"0\"", p.Soap("<checkconnection/>"));
+            }
+            using (var p = new ProgramFixture("-c5 -a", "", null).Connected())
+                Assert.Contains("Init returns COM1", p.Log());
         }
 
         [Fact]

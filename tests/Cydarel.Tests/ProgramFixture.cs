@@ -40,6 +40,7 @@ namespace Cydarel.Tests
             Folder = Path.Combine(Path.GetTempPath(), "cydarel-" + Guid.NewGuid().ToString("N"));
             CopyDir(ProgramDir, Folder);
             File.Copy(Path.Combine(TestDir, "fast-timeparameter.xml"), Path.Combine(Folder, "timeparameter.xml"), true);
+            File.Delete(LogFile); // one the README's start left there
             if (prepare != null)
                 prepare(Folder);
             Port = FreePort();

@@ -69,6 +69,8 @@ namespace Cydarel.Tests
 		// regex pattern: every match with group substitution; once with a literal replacement
 		[InlineData("<replace do='all'><pattern type='regex'>(a)(\\d)</pattern><replacement type='regex'>$2$1</replacement></replace>", "/a.css", false, "a1 a2", "1a 2a")]
 		[InlineData("<replace><pattern type='regex'>a\\d</pattern><replacement type='text'>$0</replacement></replace>", "/a.css", false, "a1 a2", "$0 a2")]
+		// a regex that can match empty text: every position once, and the loop ends
+		[InlineData("<replace do='all'><pattern type='regex'>x*</pattern><replacement type='text'>-</replacement></replace>", "/a.css", false, "ab", "-a-b-")]
 		// no pattern: the whole text becomes the replacement
 		[InlineData("<replace><replacement type='text'>whole</replacement></replace>", "/a.css", false, "a a", "whole")]
 		// replacement from a file in patch-files/
@@ -76,9 +78,9 @@ namespace Cydarel.Tests
 		// a final rule stops the next one, a non-final one does not
 		[InlineData("<replace is-final='true'><pattern type='text'>a</pattern><replacement type='text'>X</replacement></replace><replace><pattern type='text'>a</pattern><replacement type='text'>Y</replacement></replace>", "/a.css", false, "a a", "X a")]
 		[InlineData("<replace><pattern type='text'>a</pattern><replacement type='text'>X</replacement></replace><unknown/><replace><pattern type='text'>a</pattern><replacement type='text'>Y</replacement></replace>", "/a.css", false, "a a", "X Y")]
-		// a group with an option condition: when it holds, the matched group stops the later
-		// rule even though its own rule is not final; when not, the later rule applies
-		[InlineData("<rules-group name='sw'><condition type='option'>single-window</condition><replace><pattern type='text'>a</pattern><replacement type='text'>W</replacement></replace></rules-group><replace><pattern type='text'>a</pattern><replacement type='text'>Y</replacement></replace>", "/a.css", true, "a a", "W a")]
+		// a group with an option condition: when it holds, its rule applies and, as the rule is
+		// not final, so does the later rule; when not, only the later rule applies
+		[InlineData("<rules-group name='sw'><condition type='option'>single-window</condition><replace><pattern type='text'>a</pattern><replacement type='text'>W</replacement></replace></rules-group><replace><pattern type='text'>a</pattern><replacement type='text'>Y</replacement></replace>", "/a.css", true, "a a", "W Y")]
 		[InlineData("<rules-group name='sw'><condition type='option'>single-window</condition><replace><pattern type='text'>a</pattern><replacement type='text'>W</replacement></replace></rules-group><replace><pattern type='text'>a</pattern><replacement type='text'>Y</replacement></replace>", "/a.css", false, "a a", "Y a")]
 		// a replace rule ignores an option condition
 		[InlineData("<replace><condition type='option'>single-window</condition><pattern type='text'>a</pattern><replacement type='text'>X</replacement></replace>", "/a.css", false, "a a", "X a")]
@@ -132,6 +134,21 @@ namespace Cydarel.Tests
 			Assert.Equal("<svg width=\"400\" height=\"300\" xmlns=\"http://www.w3.org/2000/svg\"><text>LEGACY</text></svg>", svg);
 			Assert.Equal("//d.clear(); NEW", js);
 			Assert.Equal("p { } NEW", css);
+		}
+
+		[Fact]
+		public void Ie11Fixes_KeepIrefExpressions_TruncatedInputTags_AndSvgSizesWithUnits()
+		{
+			LegacyToHtml5 patcher = Patcher("");
+			Ppp.UseSingleWindow = false;
+
+			string js = Text(patcher.FixJS("/a.js", Bytes("if(tr.iref==id)go();"), 0, true));
+			string html = Text(patcher.FixHtml("/a.html", Bytes("<html><body><input type=\"text\""), 0, 49555, "127.0.0.1:49555", true, 11.0));
+			string svg = Text(patcher.FixSvg(Bytes("<svg width=\"100%\" height=\"2cm\"><text>t</text></svg>"), 0, true)).TrimStart('\uFEFF');
+
+			Assert.Equal("if((tr.iref?tr.iref:tr.getAttribute(\"iref\"))==id)go();", js);
+			Assert.Equal("<!DOCTYPE html><html><body><input type=\"text\"", html);
+			Assert.Equal("<svg width=\"100%\" height=\"2cm\" xmlns=\"http://www.w3.org/2000/svg\"><text>t</text></svg>", svg);
 		}
 
 		[Fact]
@@ -221,6 +238,8 @@ namespace Cydarel.Tests
 
 			Assert.Null(Served(cache, "/s/a.css"));
 			Assert.Null(Served(cache, "/img/d.gif"));
+			// an instance made without a cfg has no cfg resources to look in
+			Assert.Null(Served(new SelectiveCache(), "/s/a.css"));
 		}
 
 		[Fact]

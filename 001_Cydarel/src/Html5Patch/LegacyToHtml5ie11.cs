@@ -40,19 +40,21 @@ namespace Cydarel.Html5Patch
 				string widthStr = doc.DocumentElement.GetAttribute("width");
 				if (!string.IsNullOrEmpty(widthStr))
 				{
-					int width = Convert.ToInt32(widthStr);
+					int width;
 					// The root width is scaled by 4/3 with integer math, e.g. 300 becomes 400; a
-					// non-numeric value throws.
-					doc.DocumentElement.SetAttribute("width", ((width * 4 / 3).ToString()));
+					// value with a unit or percent is left as it is.
+					if (int.TryParse(widthStr, out width))
+						doc.DocumentElement.SetAttribute("width", ((width * 4 / 3).ToString()));
 
 				}
 				string heightStr = doc.DocumentElement.GetAttribute("height");
 				if (!string.IsNullOrEmpty(heightStr))
 				{
-					int height = Convert.ToInt32(heightStr);
+					int height;
 					// The root height is doubled rather than scaled like width, e.g. 150 becomes
 					// 300.
-					doc.DocumentElement.SetAttribute("height", (height * 2).ToString());
+					if (int.TryParse(heightStr, out height))
+						doc.DocumentElement.SetAttribute("height", (height * 2).ToString());
 				}
 
 				//wpf needs unit for font size, patch styles with such.
@@ -208,11 +210,11 @@ namespace Cydarel.Html5Patch
 							while (end < newHtml.Length)
 							{
 								end++;
-								if (newHtml[end] == '\\' && end < newHtml.Length)
+								if (end < newHtml.Length && newHtml[end] == '\\')
 								{
 									end++;
 								}
-								if (newHtml[end] == '>')
+								if (end < newHtml.Length && newHtml[end] == '>')
 									break;
 							}
 							// A self-closed input ending in "/>" gets an explicit closing tag
@@ -307,7 +309,7 @@ namespace Cydarel.Html5Patch
 				str = re.Replace(str, "$1.nextElementSibling");
 			re = new Regex("tr\\.iref");
 			if (re.IsMatch(str))
-				str = re.Replace(str, "tr.iref?tr.iref:tr.getAttribute(\"iref\")");
+				str = re.Replace(str, "(tr.iref?tr.iref:tr.getAttribute(\"iref\"))");
 
 			re = new Regex("this.e.getStyle\\(\\)");
 			if (re.IsMatch(str))
@@ -396,8 +398,8 @@ namespace Cydarel.Html5Patch
 			Match match = re.Match(str);
 			if (!match.Success)
 				return buffer;
-			// The header length is adjusted by the change in string length, plus any extra digits
-			// the new number needs, e.g. 999 growing by 1 becomes 1000 plus one digit, 1001.
+			// The header length is adjusted by the change in string length of the body; the
+			// header's own digits are not counted, e.g. 999 growing by 1 becomes 1000.
 			int lenOrg = Int32.Parse(match.Groups[1].ToString());
 			System.Text.StringBuilder sb = new System.Text.StringBuilder(str);
 
@@ -415,8 +417,6 @@ namespace Cydarel.Html5Patch
 			}
 
 			int lenNew = lenOrg - str.Length + sb.Length;
-			int lenDigitsSourceLength = lenNew.ToString().Length - lenOrg.ToString().Length;
-			lenNew += lenDigitsSourceLength; 
 			if (lenOrg != lenNew)
 			{
 				string org = string.Format("Content-Length: {0}", lenOrg);

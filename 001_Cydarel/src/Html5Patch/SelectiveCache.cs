@@ -170,7 +170,7 @@ namespace Cydarel.Html5Patch
 			}
 			// The path must be strictly longer than the prefix, so the bare prefix itself never
 			// resolves to a resource.
-			if (path.Length > CfgRestPath.Length && path.StartsWith(CfgRestPath, StringComparison.InvariantCulture))
+			if (CfgRestPath != null && path.Length > CfgRestPath.Length && path.StartsWith(CfgRestPath, StringComparison.InvariantCulture))
 			{
 				RestResourceEntry rrr;
 				var rest = path.Substring(CfgRestPath.Length);

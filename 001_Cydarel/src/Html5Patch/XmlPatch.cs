@@ -183,9 +183,8 @@ namespace Cydarel.Html5Patch
 				if (Nest[i].Apply(path, src, sb))
 					return true;
 			}
-			// A group whose conditions matched returns true even when no child was final, so no
-			// later sibling applies.
-			return true;
+			// No child was final, so later siblings still apply.
+			return false;
 		}
 		public virtual void ToXmlCfg(XmlElement ctx)
 		{
@@ -367,9 +366,9 @@ namespace Cydarel.Html5Patch
 						i += len;
 						if (Multiplicity != PatchMultiplicity.all)
 							break;
-						// Matching resumes after the previous match; a zero-length match at the
-						// end of the text stops the loop.
-						m = PatternRegex.Match(s, i);
+						// Matching resumes after the previous match; after a zero-length match it
+						// resumes one character further, so the loop ends.
+						m = m.NextMatch();
 						if (!m.Success)
 							break;
 					}
@@ -383,9 +382,9 @@ namespace Cydarel.Html5Patch
 					sb.Replace(Pattern, Replacement);
 				else
 				{
-					// Ordinal culture-invariant search finds the first occurrence, and only that
+					// Ordinal search finds the first occurrence, and only that
 					// span is replaced.
-					int i = sb.ToString().IndexOf(Pattern, StringComparison.InvariantCulture);
+					int i = sb.ToString().IndexOf(Pattern, StringComparison.Ordinal);
 					if (i >= 0)
 						sb.Replace(Pattern, Replacement, i, Pattern.Length);
 				}

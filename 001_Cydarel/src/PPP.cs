@@ -646,8 +646,8 @@ namespace Cydarel
                                 {
                                     this.DownloadActive = false;
                                 }
-                                // The catch block for ConnectionException below logs this, and
-                                // then the method returns null instead of throwing.
+                                // The catch block for ConnectionException below logs this and
+                                // throws it on to the caller.
                                 throw new ConnectionException("Timeout reading MasterID response" +
                                     (mode == FileReceiveMode.FilePath ? ": " + filename : "."));
                             }
@@ -759,7 +759,12 @@ namespace Cydarel
                 // The result of this test is discarded, so timeouts and other ConnectionExceptions
                 // are handled the same way.
                 ce.Message.StartsWith("Timeout reading");
+                if (downloadRequest)
+                {
+                    this.DownloadActive = false;
+                }
                 log.ErrorFormat("ConnectionException on reveive file {0}\r\n{1}", ce.Message, ce.StackTrace);
+                throw;
             }
             catch (Exception e)
             {
@@ -1372,8 +1377,8 @@ namespace Cydarel
             System.Threading.Thread.Sleep(PppNet.TimeParameter.UniqueInstance.PppBeforeMasteridStatusMs);
             //MasterID wants to function a bit before trying to make a new connection. 
             string result = this.ReadUrl(new Uri("http://127.0.0.1/mid.html"));
-            // ReadUrl can return null, and if the answer has no Environment.NewLine then IndexOf
-            // gives -1. Either case throws here.
+            // ReadUrl throws when the read fails, and if the answer has no Environment.NewLine then
+            // IndexOf gives -1, which throws here.
             string resultLine = result.Substring(0, result.IndexOf(Environment.NewLine));
             string[] parts = resultLine.Split(' ');
             if (parts.Length < 3 || parts[0].StartsWith("HTTP/") == false)

@@ -238,5 +238,17 @@ namespace Cydarel.Tests
                 Assert.Contains("+++: back to command mode", p.Output);
             }
         }
+
+        [Fact]
+        public void DeadUnitIsNoticedByTheStatusPageWithoutPinging()
+        {
+            using (var p = new ProgramFixture("-m", "", null).Connected())
+            {
+                p.Device.Kill();
+                // -m: only failed status page requests can drop the link
+                ProgramFixture.WaitFor(() => p.Soap("<checkconnection/>").Contains("ok=\"0\""), 60000, "link dropped");
+                Assert.Contains("Broken HTTP connection", p.Log());
+            }
+        }
     }
 }

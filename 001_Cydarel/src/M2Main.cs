@@ -138,7 +138,7 @@ namespace Cydarel
                     /// -a: ask com port from the list of available ports in the machine.
                     ///  -x<configurationfilename>   eg: -xobvinor-cfg.xml
                     /// 
-                    if (args.Length > 0 && (args[0][0] == '/' || args[0][0] == '\\' || args[0][0] == '-') && args[0][1] == '?')
+                    if (args.Length > 0 && args[0].Length > 1 && (args[0][0] == '/' || args[0][0] == '\\' || args[0][0] == '-') && args[0][1] == '?')
                     {
                         // New command line parameters
                         PopupMessage.Show("Usage:" + Environment.NewLine +
@@ -311,10 +311,11 @@ namespace Cydarel
 
         private static void OnApplicationExit(Object sender, EventArgs e)
         {
-            if (ConnectionThread != null && ConnectionThread.IsAlive)
+            Thread worker = ConnectionThread;
+            if (worker != null && worker.IsAlive)
             {// may avoid visual problems and dlls staying in use
                 // Aborts an unfinished connect or disconnect so the process can end.
-                ConnectionThread.Abort();
+                worker.Abort();
                 ConnectionThread = null;
             }
         }
@@ -328,8 +329,9 @@ namespace Cydarel
             if (_m2ws != null) _m2ws.HttpStop(); // stop request before connections and all file releases
             try
             {
-                ConnectionMonitor.StopMonitoring();
-                Ppp.Disconnect();
+                // Both are still null when setup failed before they were made.
+                if (ConnectionMonitor != null) ConnectionMonitor.StopMonitoring();
+                if (Ppp != null) Ppp.Disconnect();
                 // Removes the tray icon on the UI thread. Otherwise a dead icon can stay in the
                 // tray.
                 _notificationIcon.Close(); // must unregister NotificationIcon
@@ -355,8 +357,10 @@ namespace Cydarel
 
         public static void DoDisconnect()
         {
-            // Only one connect or disconnect worker may run at a time.
-            if (ConnectionThread != null && ConnectionThread.IsAlive)
+            // Only one connect or disconnect worker may run at a time. The field is read once, as
+            // a finishing worker clears it.
+            Thread worker = ConnectionThread;
+            if (worker != null && worker.IsAlive)
             {
                 if (!ConnectedFromSoap) PopupMessage.Show("Connect or Disconnect already in progress", "Cydarel", MessageBoxButtons.OK, MessageBoxIcon.Error);
                 return;
@@ -377,7 +381,14 @@ namespace Cydarel
             catch (ConnectionException ex)
             {
                 // After a failed disconnect, disconnect is called again so the link is left down.
-                Ppp.Disconnect();
+                // A second failure is not thrown on: the first one is reported below.
+                try
+                {
+                    Ppp.Disconnect();
+                }
+                catch (ConnectionException)
+                {
+                }
                 log.ErrorFormat("Disconnect error: {0}\r\n{1}", ex.Message, ex.StackTrace);
                 if (!ConnectedFromSoap)
                     PopupMessage.Show(ex.Source + ": " + ex.Message + " (" + _devStr + ", " + _comspeed + ")", "Cydarel", MessageBoxButtons.OK, MessageBoxIcon.Error);
@@ -411,8 +422,14 @@ namespace Cydarel
             catch (ConnectionException ex)
             {
                 // After a connect failure the link is torn down so no half-open connection
-                // remains.
-                Ppp.Disconnect();
+                // remains. A failed disconnect is not thrown on: the connect error is reported below.
+                try
+                {
+                    Ppp.Disconnect();
+                }
+                catch (ConnectionException)
+                {
+                }
                 log.ErrorFormat("Connect error: {0}\r\n{1}", ex.Message, ex.StackTrace);
                 if (!ConnectedFromSoap)
                     PopupMessage.Show(ex.Source + ": " + ex.Message + " (" + _devStr + ", " + _comspeed + ")", "Cydarel", MessageBoxButtons.OK, MessageBoxIcon.Error);

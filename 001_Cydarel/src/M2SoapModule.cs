@@ -308,8 +308,9 @@ namespace Cydarel
                             M2Main.ConnectedFromSoap = true; 
                             M2Main.DoDisconnect();
 
-                            if (M2Main.ConnectionThread != null && M2Main.ConnectionThread.IsAlive)
-                                M2Main.ConnectionThread.Join();
+                            Thread disconnecting = M2Main.ConnectionThread;
+                            if (disconnecting != null && disconnecting.IsAlive)
+                                disconnecting.Join();
                             return SOAPStringStatusOK(_cmd);
 
                         case "download":
@@ -847,12 +848,14 @@ namespace Cydarel
 				throw new SoapException(SoapException.SOAPerrorCode.CommandFail, String.Format(SoapException.MessageFormats[SoapException.SOAPerrorCode.CommandFail], node.Name.ToLower(), "No configuration"));
 			}
 			
-			StreamReader sr = new StreamReader(_prodtest.GetLangCatalogPath(node));
-			if (sr == null)
+			using (StreamReader sr = new StreamReader(_prodtest.GetLangCatalogPath(node)))
 			{
-				throw new System.Exception("Language database not found.");
+				if (sr == null)
+				{
+					throw new System.Exception("Language database not found.");
+				}
+				return sr.ReadToEnd();
 			}
-            return sr.ReadToEnd();
 		}
 		
 		private string SOAPGetClientInfo(XmlNode node)

@@ -203,7 +203,8 @@ namespace Cydarel
         private void menuConnectClick(object sender, EventArgs e)
         {
             // Refuses a new connect while any connect or disconnect worker is alive.
-            if (M2Main.ConnectionThread != null && M2Main.ConnectionThread.IsAlive)
+            Thread worker = M2Main.ConnectionThread;
+            if (worker != null && worker.IsAlive)
             {
                 PopupMessage.Show("Connection already in progress", "Cydarel", MessageBoxButtons.OK, MessageBoxIcon.Error);
                 return;

@@ -138,6 +138,7 @@ namespace Cydarel
 
         private const int TCP_TIMEOUT = 2500;
         private Timer tcpTimeoutTimer;
+        private readonly object tcpTimeoutLock = new object(); // the timer is null before the first start and after Dispose
         private bool tcpMonitoringPageRequested;
 
         /// <summary>
@@ -187,9 +188,9 @@ namespace Cydarel
 
             // Shares this lock with OnTcpPacketReceived so a rearm from here and from a packet do
             // not interleave.
-            lock (tcpTimeoutTimer)
+            lock (tcpTimeoutLock)
             {
-                if (IsMonitoring)
+                if (IsMonitoring && tcpTimeoutTimer != null)
                     tcpTimeoutTimer.Change(TCP_TIMEOUT, Timeout.Infinite);
 
             }
@@ -264,9 +265,9 @@ namespace Cydarel
         private void OnTcpPacketReceived(object sender, EventArgs e)
         {
             lastTcpPacket = DateTime.Now;
-            lock (tcpTimeoutTimer)
+            lock (tcpTimeoutLock)
             {
-                if (IsMonitoring)
+                if (IsMonitoring && tcpTimeoutTimer != null)
                 {
                     tcpTimeoutTimer.Change(TCP_TIMEOUT, Timeout.Infinite);
                     tcpMonitoringPageRequested = false;

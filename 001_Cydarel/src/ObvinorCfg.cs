@@ -126,7 +126,7 @@ namespace Cydarel
         XmlDocument doc = new XmlDocument();
         doc.Load(filename);
         // Any missing required element (root, browser, path, args) causes a cast or null
-        // dereference that lands in the catch below, which rewrites the file.
+        // dereference that lands in the catch below.
         XmlElement elem = (XmlElement)doc.SelectSingleNode(docElemName);
         Version = elem.GetAttribute("version");
         XmlElement progElem = (XmlElement)elem.SelectSingleNode(productionTestBrowserElemName);
@@ -167,7 +167,7 @@ namespace Cydarel
           preferences.Add(new Preference(p));
         }
       }
-      catch (Exception)
+      catch (Exception ex)
       {
         // Values already read before the failure are kept; only those still null get the built-in
         // defaults.
@@ -179,9 +179,13 @@ namespace Cydarel
           : ProductionTestBrowserArgs;
         ProductionTestBrowserProcessName = null;
         UseSingleWindow = true;
-        // The config file is overwritten with the defaults so the next start finds a complete
-        // file; an exception from the save leaves the constructor.
-        SaveXml(filename);
+        // A missing or broken file is written with the defaults so the next start finds a complete
+        // file; an exception from the save leaves the constructor. A file that could not be read
+        // or lacks an element is left as it is, with the user's settings in it.
+        if (!File.Exists(filename) || ex is XmlException)
+        {
+          SaveXml(filename);
+        }
       }
     }
     
@@ -238,9 +242,8 @@ namespace Cydarel
           sval = node.InnerText;
           bool val;
           bval = Boolean.TryParse(sval, out val) && val;
-          // For use-single-window, any value other than "true" (case ignored) still gives true,
-          // including "false".
-          if (!val && name == useSingleWindowElemName)
+          // For use-single-window, an empty value gives true, as a missing element does.
+          if (sval.Length == 0 && name == useSingleWindowElemName)
           {
             bval = true;
           }
@@ -310,10 +313,21 @@ namespace Cydarel
       root.AppendChild(preferencesElem);
       XmlElement topWindowElem = doc.CreateElement(useSingleWindowElemName);
       preferencesElem.AppendChild(topWindowElem);
-      topWindowElem.InnerText = true.ToString();
+      topWindowElem.InnerText = UseSingleWindow.ToString();
       XmlElement terminateElem = doc.CreateElement(terminateOnCloseuiElemName);
       preferencesElem.AppendChild(terminateElem);
-      terminateElem.InnerText = false.ToString();
+      terminateElem.InnerText = TerminateOnCloseui.ToString();
+      // The other preferences read from the file, the patch and cache file names among them, are
+      // written back as they were read.
+      foreach (var p in preferences)
+      {
+        if (p.Name != useSingleWindowElemName && p.Name != terminateOnCloseuiElemName)
+        {
+          XmlElement prefElem = doc.CreateElement(p.Name);
+          prefElem.InnerText = p.Sval;
+          preferencesElem.AppendChild(prefElem);
+        }
+      }
       doc.Save(filename);
     }
     

@@ -140,5 +140,29 @@ namespace Cydarel.Tests
                 Assert.Contains("SOAP Body missing", p.Post("/obvinorsoapserver", "<Envelope><Head/></Envelope>").Text);
             }
         }
+
+        [Fact]
+        public void ConfigurationKeepsThePreferencesWhenSavedOrIncomplete()
+        {
+            string f = Path.Combine(Path.GetTempPath(), "cfg-" + Guid.NewGuid().ToString("N") + ".xml");
+            try
+            {
+                File.WriteAllText(f, "<obvinor-cfg><production-test-browser><path>b</path><args>%url%</args></production-test-browser><preferences>" +
+                    "<use-single-window>False</use-single-window><terminate-on-closeui>True</terminate-on-closeui><cache-cfg-file>c.xml</cache-cfg-file></preferences></obvinor-cfg>");
+                new ObvinorCfg(f).SaveXml(f);
+                var cfg = new ObvinorCfg(f);
+                Assert.Equal(new object[] { false, true, "c.xml" }, new object[] { cfg.UseSingleWindow, cfg.TerminateOnCloseui, cfg.CacheCfgFile });
+
+                string noArgs = "<obvinor-cfg><production-test-browser><path>b</path><process><name>b</name></process></production-test-browser>" +
+                    "<preferences><terminate-on-closeui>True</terminate-on-closeui></preferences></obvinor-cfg>";
+                File.WriteAllText(f, noArgs);
+                new ObvinorCfg(f);
+                Assert.Equal(noArgs, File.ReadAllText(f));
+            }
+            finally
+            {
+                File.Delete(f);
+            }
+        }
     }
 }

@@ -176,12 +176,16 @@ namespace Cydarel
       // Assumes the piece starts with a quote and holds a closing quote; if not, Substring throws
       // and the exception leaves Parse.
       var id = idline.Substring(1, idline.IndexOf('"', 1) - 1);
-      // Skips to the first '>' and then one more FONT tag, so the value is the text before the
-      // next '<', which stops at the "<B>" when present.
+      // Skips to the first '>', then one more FONT tag and a "<B>", so the value is the text
+      // before the next '<'.
       var val = idline.Substring(idline.IndexOf('>') + 1);
       if (val.StartsWith("<FONT"))
       {
         val = val.Substring(val.IndexOf('>') + 1);
+      }
+      if (val.StartsWith("<B>"))
+      {
+        val = val.Substring(3);
       }
       val = val.Substring(0, val.IndexOf('<'));
       // A leading '!' marks a failed item; the '!' and one trailing '!' are dropped, so "!Not

@@ -45,9 +45,9 @@ namespace Cydarel
 
     /// <summary>
     /// Explicit offsets fix the on-disk layout: two tag bytes, then crc16 at 2, partition length at
-    /// 4, header length at 8 and reserved at 10.
+    /// 4, header length at 8 and reserved at 10. Pack 1 keeps its size at 14 bytes, unpadded.
     /// </summary>
-    [StructLayout(LayoutKind.Explicit)]
+    [StructLayout(LayoutKind.Explicit, Pack = 1)]
     struct PartitionHeaderFixed
     {
       [FieldOffset(0)]
@@ -110,12 +110,17 @@ namespace Cydarel
       // partition from its beginning.
       var pos0 = package.Position;
       var myPartitionHeader = (PartitionHeaderFixed)StructFromStream(typeof(PartitionHeaderFixed), package);
-      // The tag must be "dR"; otherwise Length and HeaderLength keep their earlier values.
+      // The tag must be "dR"; otherwise the stream is no partition, and Length and HeaderLength
+      // keep their earlier values.
       if (myPartitionHeader.tagA == 'd' &&
       myPartitionHeader.tagB == 'R')
       {
         length = (int)myPartitionHeader.partitionLength.u32;
         headerLength = myPartitionHeader.headerLength.u16;
+      }
+      else
+      {
+        return false;
       }
       int foundChar;
       string sName = "";
@@ -129,8 +134,8 @@ namespace Cydarel
           break;
         }
         sName += ((char)foundChar).ToString();
-        // Fails when the declared header length is smaller than the fixed header itself.
-        if (mySizeOfMyPartitionHeader > myPartitionHeader.headerLength.u16)
+        // Fails when the name and its terminating zero do not fit in the declared header length.
+        if (mySizeOfMyPartitionHeader + sName.Length >= myPartitionHeader.headerLength.u16)
         {
           return false; // MasterId name not terminated within header as expected
         }

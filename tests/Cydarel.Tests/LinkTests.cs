@@ -113,6 +113,22 @@ namespace Cydarel.Tests
             Assert.DoesNotContain("done=\"0\"", progress);
             Assert.Contains("<vehicleID>b12b_111111_p01</vehicleID>", p.Soap("<getmasteridvehicleid/>"));
         }
+
+        [Fact]
+        public void PackageAndStatusPageItemsAreParsed()
+        {
+            var info = new MasterIDPacageInfo();
+            Assert.True(info.Parse(new MemoryStream(Package("b12b_654321_p07"))));
+            Assert.Equal("b12b_654321_p07", info.Name);
+            Assert.False(info.Parse(new MemoryStream(Encoding.ASCII.GetBytes("not a package, only text"))));
+            byte[] overrun = Package(new string('n', 5000));
+            overrun[8] = overrun[9] = 0x10; // header length 4112 in either byte order: the name runs past it
+            Assert.False(info.Parse(new MemoryStream(overrun)));
+
+            var page = new M2MaidDownloadResponse();
+            Assert.True(page.Parse("<DIV id=\"tg_vehicle_id_value\"><FONT COLOR=\"#0000DD\"><B>0000_H4B_P02</B></FONT></DIV>"));
+            Assert.Equal("0000_H4B_P02", page.VehicleId);
+        }
     }
 
     /// <summary>Connecting, disconnecting and noticing a dead unit, each with a program of its own.</summary>

@@ -240,9 +240,12 @@ namespace Cydarel
             {
                 log.DebugFormat("IcpIp.Dispose(): cleanManaged={1} ClosePpp {0}", this, cleanManaged);
 
-                // unsibscribe events
-                pppMC.TcpPacketReceived -= OnTcpPacketReceived;
-                pppMC.Dispose();
+                // unsibscribe events; there is no link object before the first Init
+                if (pppMC != null)
+                {
+                    pppMC.TcpPacketReceived -= OnTcpPacketReceived;
+                    pppMC.Dispose();
+                }
 
                 PppNet.TcpIP.Instance.ClosePpp(true, false);
             }
@@ -1169,8 +1172,8 @@ namespace Cydarel
             // the header and another after this footer.
             fileFooter = "\r\n--" + guid.ToString() + "--";
 
-            // 4. Build full header
-            int AllContentLength = fileHeader.Length + fileLength + fileFooter.Length;
+            // 4. Build full header; the two CRLF separators count too
+            int AllContentLength = fileHeader.Length + 2 + fileLength + fileFooter.Length + 2;
 
             // Basic authorization is base64 of "user:password" as ASCII; non-ASCII characters turn
             // into '?'.

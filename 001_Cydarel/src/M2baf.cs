@@ -89,9 +89,9 @@ namespace Cydarel
     public bool CheckDropFolder()
     {
       FileInfo info = new FileInfo(dropfolder);
-      // True only when the drop folder path is not an existing file and its parent directory
-      // exists.
-      return !info.Exists && info.Directory.Exists;
+      // True only when the drop folder path is not an existing file and names an existing
+      // directory.
+      return !info.Exists && Directory.Exists(dropfolder);
     }
 
     private string targetFileName(string filename)

@@ -48,7 +48,7 @@ namespace Cydarel
       switch (headerPhase)
       {
         case HeaderPhase.StartLineWait:
-          startLine = ch.ToString();
+          startLine = String.Empty; // Parse appends ch
           cr = false;
           lf = false;
           return HeaderPhase.StartLine;
@@ -165,7 +165,8 @@ namespace Cydarel
     public bool Ready { get { return headerPhase == HeaderPhase.Ready; } }
 
     /// <summary>
-    /// "HTTP/1.1 200 OK" gives 200; a start line without two space-separated parts gives -1.
+    /// "HTTP/1.1 200 OK" and "HTTP/1.1 200" give 200; a start line without a number after the
+    /// first space gives -1.
     /// </summary>
     public int GetHttpStatus()
     {
@@ -180,6 +181,10 @@ namespace Cydarel
         s = s.Substring(idx).Trim();
       }
       idx = s.IndexOf(" ");
+      if (idx < 0)
+      {
+        idx = s.Length; // no reason phrase
+      }
       if (idx > 0)
       {
         if (!Int32.TryParse(s.Substring(0, idx), out code))

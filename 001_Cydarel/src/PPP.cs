@@ -240,9 +240,12 @@ namespace Cydarel
             {
                 log.DebugFormat("IcpIp.Dispose(): cleanManaged={1} ClosePpp {0}", this, cleanManaged);
 
-                // unsibscribe events
-                pppMC.TcpPacketReceived -= OnTcpPacketReceived;
-                pppMC.Dispose();
+                // unsibscribe events; there is no link object before the first Init
+                if (pppMC != null)
+                {
+                    pppMC.TcpPacketReceived -= OnTcpPacketReceived;
+                    pppMC.Dispose();
+                }
 
                 PppNet.TcpIP.Instance.ClosePpp(true, false);
             }
@@ -646,8 +649,8 @@ namespace Cydarel
                                 {
                                     this.DownloadActive = false;
                                 }
-                                // The catch block for ConnectionException below logs this, and
-                                // then the method returns null instead of throwing.
+                                // The catch block for ConnectionException below logs this and
+                                // throws it on to the caller.
                                 throw new ConnectionException("Timeout reading MasterID response" +
                                     (mode == FileReceiveMode.FilePath ? ": " + filename : "."));
                             }
@@ -759,7 +762,12 @@ namespace Cydarel
                 // The result of this test is discarded, so timeouts and other ConnectionExceptions
                 // are handled the same way.
                 ce.Message.StartsWith("Timeout reading");
+                if (downloadRequest)
+                {
+                    this.DownloadActive = false;
+                }
                 log.ErrorFormat("ConnectionException on reveive file {0}\r\n{1}", ce.Message, ce.StackTrace);
+                throw;
             }
             catch (Exception e)
             {
@@ -1164,8 +1172,8 @@ namespace Cydarel
             // the header and another after this footer.
             fileFooter = "\r\n--" + guid.ToString() + "--";
 
-            // 4. Build full header
-            int AllContentLength = fileHeader.Length + fileLength + fileFooter.Length;
+            // 4. Build full header; the two CRLF separators count too
+            int AllContentLength = fileHeader.Length + 2 + fileLength + fileFooter.Length + 2;
 
             // Basic authorization is base64 of "user:password" as ASCII; non-ASCII characters turn
             // into '?'.
@@ -1372,8 +1380,8 @@ namespace Cydarel
             System.Threading.Thread.Sleep(PppNet.TimeParameter.UniqueInstance.PppBeforeMasteridStatusMs);
             //MasterID wants to function a bit before trying to make a new connection. 
             string result = this.ReadUrl(new Uri("http://127.0.0.1/mid.html"));
-            // ReadUrl can return null, and if the answer has no Environment.NewLine then IndexOf
-            // gives -1. Either case throws here.
+            // ReadUrl throws when the read fails, and if the answer has no Environment.NewLine then
+            // IndexOf gives -1, which throws here.
             string resultLine = result.Substring(0, result.IndexOf(Environment.NewLine));
             string[] parts = resultLine.Split(' ');
             if (parts.Length < 3 || parts[0].StartsWith("HTTP/") == false)

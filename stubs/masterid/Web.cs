@@ -40,7 +40,7 @@ namespace MasterId
             head = head.Substring(0, end + 2);
             Match contentLength = Regex.Match(head, @"^content-length:\s*(\d+)", Lines);
             int bodyLength = contentLength.Success ? int.Parse(contentLength.Groups[1].Value) : 0;
-            // PPP.cs leaves its two CRLF separators out of Content-Length: answer at that length.
+            // Answer once the whole body, as long as Content-Length says, is in.
             if (length < end + 4 + bodyLength)
             {
                 return null;

@@ -239,7 +239,7 @@ namespace PppNet
             state = HttpState.Connecting;
 
             StringWriter sw = new StringWriter();
-            sw.Write("{0} {1} HTTP/1.1\r\n", method, url.AbsolutePath);
+            sw.Write("{0} {1} HTTP/1.1\r\n", method, url.PathAndQuery);
             foreach(var kv in nameValueDictionary) {
                 sw.Write("{0}: {1}\r\n", kv.Key, kv.Value);
 
@@ -248,9 +248,11 @@ namespace PppNet
             // The blank line ends the header block, and the server needs it to start replying.
             sw.Write("\r\n");
 
-            // A send failure is only logged, so the constructor still succeeds.
+            // A send failure closes the connection and throws, as a failed open does.
             if(SendTcp(sw.ToString()) < 0) {
                 log.ErrorFormat("Error sending message {0}", sw.ToString());
+                tcpIp.TcpClose(tcb);
+                throw new System.InvalidOperationException("Cannot send request");
             }
         }
 

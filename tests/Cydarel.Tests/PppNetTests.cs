@@ -181,5 +181,27 @@ namespace Cydarel.Tests
                 Directory.Delete(dir, true);
             }
         }
+
+        [Fact]
+        public void GetRequestLineKeepsTheQuery()
+        {
+            TcpListener device;
+            var ppp = OpenPpp(out device);
+            TcpIP.Instance.Ppp = ppp;
+            TcpIP.Instance.LayerUp(IPAddress.Parse("127.0.1.2"), IPAddress.Parse("127.0.1.1"));
+            try
+            {
+                var http = new HttpClient(new Uri("http://127.0.1.1/mid.html?id=7"), "GET", new System.Collections.Generic.Dictionary<string, string>(), TcpIP.Instance);
+                // the link is not up, so the request waits in the send buffer
+                var tcb = (Tcb)typeof(HttpClient).GetField("tcb", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(http);
+                Assert.StartsWith("GET /mid.html?id=7 HTTP/1.1\r\n", System.Text.Encoding.ASCII.GetString(tcb.sndBuf.buffer, 0, tcb.sndBuf.wi));
+            }
+            finally
+            {
+                TcpIP.Instance.LayerDown();
+                TcpIP.Instance.Ppp = null;
+                device.Stop();
+            }
+        }
     }
 }

@@ -419,9 +419,9 @@ namespace PppNet
 					eventMessage = LcpEvent.RCA;
 					break;
 				case LcpCode.ConfigureNak:
+				case LcpCode.ConfigureReject:
 					eventMessage = LcpEvent.RCN;
 					break;
-				case LcpCode.ConfigureReject:
 				case LcpCode.TerminateRequest:
 					eventMessage = LcpEvent.RTR;
 					break;
@@ -605,6 +605,8 @@ namespace PppNet
 
 			// Construct the rejected protocol part
 			byte[] rejectedProtocol = new byte[2];
+			rejectedProtocol[0] = (byte)(protocol >> 8);
+			rejectedProtocol[1] = (byte)protocol;
 
 			mpData.Add(rejectedProtocol);
 

@@ -203,5 +203,49 @@ namespace Cydarel.Tests
                 device.Stop();
             }
         }
+
+        [Fact]
+        public void LcpConfigureRejectIsTakenAsNak()
+        {
+            TcpListener device;
+            var ppp = OpenPpp(out device);
+            var lcp = new Lcp(ppp);
+            lcp.Open();
+            ProgramFixture.WaitFor(() => lcp.State == LcpState.ReqSent, 5000, "Req-Sent");
+            // the peer's request (a magic number) is acked
+            foreach (byte b in Frame(lcp, new byte[] { 0xff, 0x03, 0xc0, 0x21, 1, 1, 0, 10, 5, 6, 1, 2, 3, 4 }))
+                lcp.PppReceive(b);
+            ProgramFixture.WaitFor(() => lcp.State == LcpState.AckSent, 5000, "Ack-Sent");
+            // the peer rejects an option: a new request and still Ack-Sent, where a Terminate-Request gives Req-Sent
+            foreach (byte b in Frame(lcp, new byte[] { 0xff, 0x03, 0xc0, 0x21, 4, 1, 0, 6, 7, 2 }))
+                lcp.PppReceive(b);
+            lcp.Dispose(); // runs what is queued
+            Assert.Equal(LcpState.AckSent, lcp.State);
+            device.Stop();
+        }
+
+        [Fact]
+        public void ProtocolRejectNamesTheProtocol()
+        {
+            TcpListener device;
+            var ppp = OpenPpp(out device);
+            var lcp = new Lcp(ppp);
+            using (var port = device.AcceptTcpClient())
+            {
+                port.ReceiveTimeout = 5000;
+                foreach (byte b in Frame(lcp, new byte[] { 0xff, 0x03, 0x80, 0x57, 1, 1, 0, 4 })) // IPv6CP
+                    lcp.PppReceive(b);
+                var frame = new MemoryStream();
+                var s = port.GetStream();
+                for (int b = s.ReadByte(); frame.Length < 10 || b != PppMC.PppFlag; b = s.ReadByte())
+                    if (b != PppMC.PppFlag)
+                        frame.WriteByte((byte)(b == PppMC.PppEsc ? s.ReadByte() ^ PppMC.PppXor : b));
+                byte[] f = frame.ToArray();
+                Assert.Equal(new byte[] { 0xc0, 0x21, 8 }, new[] { f[2], f[3], f[4] });
+                Assert.Equal(new byte[] { 0x80, 0x57 }, new[] { f[8], f[9] });
+            }
+            lcp.Dispose();
+            device.Stop();
+        }
     }
 }

@@ -96,19 +96,20 @@ namespace PppNet
         {
             DateTime s = DateTime.Now;
             log.DebugFormat("EnqueueData lock {0} dosposed={1}", this, disposed);
-            // After Dispose, new items are dropped instead of queued behind the null stop marker.
-            if (disposed)
-            {
-                return;
-            }
             lock (locker)
             {
+                // After Dispose, new items are dropped instead of queued behind the null stop marker.
+                if (disposed)
+                {
+                    return;
+                }
                 buffers.Enqueue(data);
+                // Set inside the lock, which Dispose takes to set disposed, so the handle is not
+                // closed between the check and the Set; an AutoResetEvent left set only causes one
+                // extra pass of the loop.
+                wh.Set();
             }
             log.DebugFormat("EnqueueData lock release '{0}', took {1}", this, DateTime.Now - s);
-            // Set outside the lock; an AutoResetEvent left set only causes one extra pass of the
-            // loop.
-            wh.Set();
         }
 
         public void Dispose()
@@ -123,8 +124,11 @@ namespace PppNet
             {
                 // Null is the stop marker; it must be queued before disposed is set or EnqueueData
                 // would drop it.
-                EnqueueData(null);
-                this.disposed = true;
+                lock (locker)
+                {
+                    EnqueueData(null);
+                    this.disposed = true;
+                }
                 // Join waits until every item queued before the marker has been handled, and only
                 // then is the wait handle closed.
                 this.worker.Join();

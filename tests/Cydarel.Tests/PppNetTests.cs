@@ -247,5 +247,36 @@ namespace Cydarel.Tests
             lcp.Dispose();
             device.Stop();
         }
+
+        [Fact]
+        public void SerialItemsWhileTheQueueIsDisposedAreDropped()
+        {
+            var ppp = new PppMC();
+            Exception seen = null;
+            for (int n = 0; n < 300 && seen == null; n++)
+            {
+                var queue = new PppMCDataQueue(ppp);
+                bool stop = false;
+                var serial = new System.Threading.Thread(() =>
+                {
+                    try
+                    {
+                        while (!stop)
+                            queue.EnqueueData(new PppMCData(false, System.IO.Ports.SerialError.TXFull, null, PppState.Init));
+                    }
+                    catch (Exception e)
+                    {
+                        seen = e;
+                    }
+                });
+                serial.Start();
+                System.Threading.Thread.Sleep(1);
+                queue.Dispose();
+                stop = true;
+                serial.Join();
+            }
+            ppp.Dispose();
+            Assert.Null(seen);
+        }
     }
 }

@@ -211,8 +211,8 @@ namespace PppNet
          byte[] buffer, int offset, int length)
       {
          byte[] b = buffer;
-         // At offset 0 the whole buffer is searched, not only the first length bytes.
-         if(offset != 0) {
+         // Only the first length bytes from offset are searched; a whole buffer at offset 0 is used in place.
+         if(offset != 0 || length != buffer.Length) {
             b = new byte[length];
             System.Array.Copy(buffer, offset, b, 0, length);
          }

@@ -249,6 +249,28 @@ namespace Cydarel.Tests
         }
 
         [Fact]
+        public void FileWithoutHeaderSearchesOnlyTheLength()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "fh-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            string cwd = Environment.CurrentDirectory;
+            try
+            {
+                Environment.CurrentDirectory = dir;
+                byte[] buffer = System.Text.Encoding.ASCII.GetBytes("no header here\r\n\r\nnext");
+                Utils.FileWithoutHeader(buffer, 0, 14);
+                // no separator within the 14 bytes: dumped whole
+                Assert.Equal("no header here", File.ReadAllText(Directory.GetFiles(dir)[0]));
+            }
+            finally
+            {
+                Environment.CurrentDirectory = cwd;
+                Directory.Delete(dir, true);
+            }
+        }
+    
+
+        [Fact]
         public void SerialItemsWhileTheQueueIsDisposedAreDropped()
         {
             var ppp = new PppMC();

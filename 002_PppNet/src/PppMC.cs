@@ -420,8 +420,8 @@ namespace PppNet {
       System.Threading.Thread t = new System.Threading.Thread(DoHangup);
       log.DebugFormat("Creating dohangup thread on {0}", this);
 
-      t.Start(String.Format("{0}/{1}",init ? "yes" : "no",timeout));
       hangupResult = false;
+      t.Start(String.Format("{0}/{1}",init ? "yes" : "no",timeout));
       if (t.Join(TimeParameter.UniqueInstance.PppMcModemHangupMs)) {
         // ensure that buffer data is removed
         if (!hangupResult && comPort != null && comPort.IsOpen) {
@@ -603,7 +603,9 @@ namespace PppNet {
 			log.DebugFormat("comPort_ErrorReceived '{0}'", this);
       PppMCData data = new PppMCData(false, e.EventType, null, state);
 			log.DebugFormat("comPort_ErrorReceived '{0}': data={1}", this, data);
-      receiveQueue.EnqueueData(data);
+      if (null != receiveQueue) {
+        receiveQueue.EnqueueData(data);
+      }
     }
 
     internal void _comport_ErrorReceived(PppMCData data) {
@@ -650,6 +652,7 @@ namespace PppNet {
       catch (System.IO.IOException e){
         log.ErrorFormat("Error finishing writing of packet: {0}",e.Message);
         state = PppState.Closing;
+        ReleaseSendSemaphore();
       }
     }
     #endregion
@@ -1323,8 +1326,14 @@ namespace PppNet {
     }
 
     private unsafe void IPv4IpcpConfiguration(byte id, bool remote) {
-      for(int i = Marshal.SizeOf(typeof(XcpHdr)); i <= rxDataEnd - rxData - Marshal.SizeOf(typeof(Ipcp)); i+= 1) {
+      int optionLength;
+      // Options are walked by their length byte, so bytes inside an option are never taken as a type
+      for(int i = Marshal.SizeOf(typeof(XcpHdr)); i <= rxDataEnd - rxData - Marshal.SizeOf(typeof(Ipcp)); i+= optionLength) {
         Ipcp conf = (Ipcp)StructFromBuffer(typeof(Ipcp), i);
+        optionLength = conf.length;
+        if (optionLength < 2) {
+          break;
+        }
         if (conf.type == 0x03) {
           byte[] ipBuffer = new byte[4];
           for(int b = 0; b < 4; b+= 1) {

@@ -249,6 +249,21 @@ namespace Cydarel.Tests
         }
 
         [Fact]
+        public void IpcpOptionsAreWalkedByTheirLength()
+        {
+            TcpListener device;
+            var ppp = OpenPpp(out device);
+            var lcp = new Lcp(ppp);
+            // Configure-Request: address 127.0.1.1, then two DNS options, the first holding a byte 3
+            byte[] payload = { 0xff, 0x03, 0x80, 0x21, 1, 1, 0, 22, 3, 6, 127, 0, 1, 1, 0x81, 6, 10, 3, 6, 1, 0x83, 6, 10, 0, 0, 2 };
+            foreach (byte b in Frame(lcp, payload))
+                lcp.PppReceive(b);
+            Assert.Equal(IPAddress.Parse("127.0.1.1"), ppp.Remote);
+            lcp.Dispose();
+            device.Stop();
+        }
+
+        [Fact]
         public void FileWithoutHeaderSearchesOnlyTheLength()
         {
             string dir = Path.Combine(Path.GetTempPath(), "fh-" + Guid.NewGuid().ToString("N"));

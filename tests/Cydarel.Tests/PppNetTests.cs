@@ -181,5 +181,139 @@ namespace Cydarel.Tests
                 Directory.Delete(dir, true);
             }
         }
+
+        [Fact]
+        public void GetRequestLineKeepsTheQuery()
+        {
+            TcpListener device;
+            var ppp = OpenPpp(out device);
+            TcpIP.Instance.Ppp = ppp;
+            TcpIP.Instance.LayerUp(IPAddress.Parse("127.0.1.2"), IPAddress.Parse("127.0.1.1"));
+            try
+            {
+                var http = new HttpClient(new Uri("http://127.0.1.1/mid.html?id=7"), "GET", new System.Collections.Generic.Dictionary<string, string>(), TcpIP.Instance);
+                // the link is not up, so the request waits in the send buffer
+                var tcb = (Tcb)typeof(HttpClient).GetField("tcb", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(http);
+                Assert.StartsWith("GET /mid.html?id=7 HTTP/1.1\r\n", System.Text.Encoding.ASCII.GetString(tcb.sndBuf.buffer, 0, tcb.sndBuf.wi));
+            }
+            finally
+            {
+                TcpIP.Instance.LayerDown();
+                TcpIP.Instance.Ppp = null;
+                device.Stop();
+            }
+        }
+
+        [Fact]
+        public void LcpConfigureRejectIsTakenAsNak()
+        {
+            TcpListener device;
+            var ppp = OpenPpp(out device);
+            var lcp = new Lcp(ppp);
+            lcp.Open();
+            ProgramFixture.WaitFor(() => lcp.State == LcpState.ReqSent, 5000, "Req-Sent");
+            // the peer's request (a magic number) is acked
+            foreach (byte b in Frame(lcp, new byte[] { 0xff, 0x03, 0xc0, 0x21, 1, 1, 0, 10, 5, 6, 1, 2, 3, 4 }))
+                lcp.PppReceive(b);
+            ProgramFixture.WaitFor(() => lcp.State == LcpState.AckSent, 5000, "Ack-Sent");
+            // the peer rejects an option: a new request and still Ack-Sent, where a Terminate-Request gives Req-Sent
+            foreach (byte b in Frame(lcp, new byte[] { 0xff, 0x03, 0xc0, 0x21, 4, 1, 0, 6, 7, 2 }))
+                lcp.PppReceive(b);
+            lcp.Dispose(); // runs what is queued
+            Assert.Equal(LcpState.AckSent, lcp.State);
+            device.Stop();
+        }
+
+        [Fact]
+        public void ProtocolRejectNamesTheProtocol()
+        {
+            TcpListener device;
+            var ppp = OpenPpp(out device);
+            var lcp = new Lcp(ppp);
+            using (var port = device.AcceptTcpClient())
+            {
+                port.ReceiveTimeout = 5000;
+                foreach (byte b in Frame(lcp, new byte[] { 0xff, 0x03, 0x80, 0x57, 1, 1, 0, 4 })) // IPv6CP
+                    lcp.PppReceive(b);
+                var frame = new MemoryStream();
+                var s = port.GetStream();
+                for (int b = s.ReadByte(); frame.Length < 10 || b != PppMC.PppFlag; b = s.ReadByte())
+                    if (b != PppMC.PppFlag)
+                        frame.WriteByte((byte)(b == PppMC.PppEsc ? s.ReadByte() ^ PppMC.PppXor : b));
+                byte[] f = frame.ToArray();
+                Assert.Equal(new byte[] { 0xc0, 0x21, 8 }, new[] { f[2], f[3], f[4] });
+                Assert.Equal(new byte[] { 0x80, 0x57 }, new[] { f[8], f[9] });
+            }
+            lcp.Dispose();
+            device.Stop();
+        }
+
+        [Fact]
+        public void IpcpOptionsAreWalkedByTheirLength()
+        {
+            TcpListener device;
+            var ppp = OpenPpp(out device);
+            var lcp = new Lcp(ppp);
+            // Configure-Request: address 127.0.1.1, then two DNS options, the first holding a byte 3
+            byte[] payload = { 0xff, 0x03, 0x80, 0x21, 1, 1, 0, 22, 3, 6, 127, 0, 1, 1, 0x81, 6, 10, 3, 6, 1, 0x83, 6, 10, 0, 0, 2 };
+            foreach (byte b in Frame(lcp, payload))
+                lcp.PppReceive(b);
+            Assert.Equal(IPAddress.Parse("127.0.1.1"), ppp.Remote);
+            lcp.Dispose();
+            device.Stop();
+        }
+
+        [Fact]
+        public void FileWithoutHeaderSearchesOnlyTheLength()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "fh-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            string cwd = Environment.CurrentDirectory;
+            try
+            {
+                Environment.CurrentDirectory = dir;
+                byte[] buffer = System.Text.Encoding.ASCII.GetBytes("no header here\r\n\r\nnext");
+                Utils.FileWithoutHeader(buffer, 0, 14);
+                // no separator within the 14 bytes: dumped whole
+                Assert.Equal("no header here", File.ReadAllText(Directory.GetFiles(dir)[0]));
+            }
+            finally
+            {
+                Environment.CurrentDirectory = cwd;
+                Directory.Delete(dir, true);
+            }
+        }
+    
+
+        [Fact]
+        public void SerialItemsWhileTheQueueIsDisposedAreDropped()
+        {
+            var ppp = new PppMC();
+            Exception seen = null;
+            for (int n = 0; n < 300 && seen == null; n++)
+            {
+                var queue = new PppMCDataQueue(ppp);
+                bool stop = false;
+                var serial = new System.Threading.Thread(() =>
+                {
+                    try
+                    {
+                        while (!stop)
+                            queue.EnqueueData(new PppMCData(false, System.IO.Ports.SerialError.TXFull, null, PppState.Init));
+                    }
+                    catch (Exception e)
+                    {
+                        seen = e;
+                    }
+                });
+                serial.Start();
+                System.Threading.Thread.Sleep(1);
+                queue.Dispose();
+                stop = true;
+                serial.Join();
+            }
+            ppp.Dispose();
+            Assert.Null(seen);
+        }
     }
 }

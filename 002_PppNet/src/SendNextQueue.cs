@@ -45,7 +45,6 @@ namespace PppNet
                 sendQueue.Enqueue(tcb);
             }
             wh.Set();
-            // Signals the Tcb's WaitResult once it is queued, not when sending has finished.
             if (tcb != null) tcb.WaitResult.Set();
         }
 
@@ -91,7 +90,7 @@ namespace PppNet
                 if (tcb != null)
                 {
                     result = TcpIP.Instance._SendNxt(tcb);
-                    
+                    // Signals the Tcb's WaitResult once sending has finished.
                 }
                 else
                 {

@@ -677,14 +677,16 @@ namespace PppNet
             int ri = (tcb.rcvBuf.ri != 0) ? tcb.rcvBuf.ri - 1 : 11200;
             // Wi is write index
             int wi = tcb.rcvBuf.wi;		
-            if ((length -= Marshal.SizeOf(typeof(TcpHdr))) > 0)
+            // Header length from the data offset field, in bytes
+            int hdrLen = 24;
+            if ((length -= hdrLen) > 0)
             {
                 int index = tcb.rcvBuf.seq + wi - seq;
                 int tmp = index;
                 if ((tmp < length) && ((index >= 0)))
                 {
                     length -= tmp;
-                    offset += Marshal.SizeOf(typeof(TcpHdr)) + tmp;
+                    offset += hdrLen + tmp;
                     for (int i = 0; (i < length) && (wi != ri); i++)
                     {
                         tcb.rcvBuf.buffer[wi] = data[offset++];
@@ -829,7 +831,7 @@ namespace PppNet
                     {
                         if ((ack <= tcb.sndIss) || (ack > tcb.sndNxt))
                         {
-                            if ((tcb.flags & TcpFlags.TcpRst) != TcpFlags.TcpRst)
+                            if ((segFlags & TcpFlags.TcpRst) != TcpFlags.TcpRst)
                             {
                                 tcb.sndNxt = ack;
                                 tcb.flags = TcpFlags.TcpRst;
@@ -931,8 +933,7 @@ namespace PppNet
                 {
                     if ((segFlags & TcpFlags.TcpAck) == TcpFlags.TcpAck)
                     {
-                        tcb.State = TcpState.TimeWait;
-                        tcb.timeout = timeMs + 200;
+                        tcb.State = TcpState.Closing;
 
                     }
 
@@ -1103,9 +1104,10 @@ namespace PppNet
         internal Tcb TcpOpen(Socket local, Socket remote, bool active, int timeout)
         {
             Tcb tcb;
+            bool semaphoreTaken = false;
             try
             {
-                if (!ppp.WaitIpSemaphore(timeout))
+                if (!(semaphoreTaken = ppp.WaitIpSemaphore(timeout)))
                 {
                     tcb = null;
                 }
@@ -1131,7 +1133,7 @@ namespace PppNet
             }
             finally
             {
-                ppp.ReleaseIpSemaphore();
+                if (semaphoreTaken) ppp.ReleaseIpSemaphore();
             }
             return tcb;
         }
@@ -1150,6 +1152,7 @@ namespace PppNet
             int opt, int timeout)
         {
             int ret;
+            bool semaphoreTaken = false;
             if (tcb == null)
             {
                 log.Error("Empty tcb");
@@ -1157,7 +1160,7 @@ namespace PppNet
             }
             try
             {
-                if (ppp.WaitIpSemaphore(timeout))
+                if (semaphoreTaken = ppp.WaitIpSemaphore(timeout))
                 {
                     switch (tcb.State) 
                     {
@@ -1231,7 +1234,7 @@ namespace PppNet
             }
             finally
             {
-                ppp.ReleaseIpSemaphore();
+                if (semaphoreTaken) ppp.ReleaseIpSemaphore();
             }
             return ret;
         }

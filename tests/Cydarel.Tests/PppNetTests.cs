@@ -1,9 +1,12 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Net;
+using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Reflection;
+using System.Text;
 using System.Xml.Linq;
 using PppNet;
 using Xunit;
@@ -180,6 +183,103 @@ namespace Cydarel.Tests
             {
                 Directory.Delete(dir, true);
             }
+        }
+
+        static readonly IPAddress Pc = IPAddress.Parse("10.0.0.2"), Unit = IPAddress.Parse("10.0.0.1");
+
+        /// <summary>An active open to port 80 of the unit; the test is the unit, wire has what the PC sends.</summary>
+        static Tcb OpenTcp(out Lcp lcp, out NetworkStream wire)
+        {
+            TcpListener device;
+            PppMC ppp = OpenPpp(out device);
+            wire = device.AcceptTcpClient().GetStream();
+            device.Stop();
+            lcp = new Lcp(ppp);
+            ppp.Local = Pc;
+            TcpIP.Instance.Ppp = ppp;
+            TcpIP.Instance.LayerUp(Pc, Unit);
+            var local = new PppNet.Socket { ip = BitConverter.ToUInt32(Pc.GetAddressBytes(), 0) };
+            var remote = new PppNet.Socket { ip = BitConverter.ToUInt32(Unit.GetAddressBytes(), 0), port = 0x5000 };
+            return TcpIP.Instance.TcpOpen(local, remote, true, 1000);
+        }
+
+        /// <summary>OpenTcp, then the unit's SYN-ACK with sequence 5000.</summary>
+        static Tcb Established(out Lcp lcp, out NetworkStream wire)
+        {
+            Tcb tcb = OpenTcp(out lcp, out wire);
+            Arrive(lcp, tcb, 5000, tcb.sndIss + 1, 0x12, "");
+            return tcb;
+        }
+
+        /// <summary>Hands the PC one segment from the unit, in an IP packet in a PPP frame.</summary>
+        static void Arrive(Lcp lcp, Tcb tcb, int seq, int ack, byte flags, string text, int headerLength = 20)
+        {
+            byte[] data = Encoding.ASCII.GetBytes(text);
+            byte[] p = new byte[24 + headerLength + data.Length];
+            new byte[] { 0xff, 0x03, 0x00, 0x21, 0x45, 0, (byte)((p.Length - 4) >> 8), (byte)(p.Length - 4), 0, 0, 0x40, 0, 64, 6 }.CopyTo(p, 0);
+            Unit.GetAddressBytes().CopyTo(p, 16);
+            Pc.GetAddressBytes().CopyTo(p, 20);
+            ushort sum = PppMC.InChksum(p, 4, 20);
+            p[14] = (byte)(sum >> 8);
+            p[15] = (byte)sum;
+            BitConverter.GetBytes(tcb.remoteSoc.port).CopyTo(p, 24);
+            BitConverter.GetBytes(tcb.localSoc.port).CopyTo(p, 26);
+            BitConverter.GetBytes(IPAddress.HostToNetworkOrder(seq)).CopyTo(p, 28);
+            BitConverter.GetBytes(IPAddress.HostToNetworkOrder(ack)).CopyTo(p, 32);
+            p[36] = (byte)(headerLength << 2);
+            p[37] = flags;
+            p[38] = 0x40; // window 16384
+            data.CopyTo(p, 24 + headerLength);
+            // the checksum covers the pseudo header: addresses, protocol and TCP length
+            byte[] s = new byte[p.Length - 12];
+            Array.Copy(p, 16, s, 0, 8);
+            s[9] = 6;
+            s[10] = (byte)((p.Length - 24) >> 8);
+            s[11] = (byte)(p.Length - 24);
+            Array.Copy(p, 24, s, 12, p.Length - 24);
+            sum = PppMC.InChksum(s, 0, s.Length);
+            p[40] = (byte)(sum >> 8);
+            p[41] = (byte)sum;
+            foreach (byte b in Frame(lcp, p))
+                lcp.PppReceive(b);
+        }
+
+        /// <summary>The TCP flags of the segments the PC sent, read until the wire is quiet.</summary>
+        static List<int> SentFlags(NetworkStream wire)
+        {
+            var flags = new List<int>();
+            var frame = new List<byte>();
+            wire.ReadTimeout = 500;
+            try
+            {
+                for (int b; (b = wire.ReadByte()) >= 0; )
+                {
+                    if (b != 0x7e)
+                        frame.Add((byte)(b == 0x7d ? wire.ReadByte() ^ 0x20 : b));
+                    else if (frame.Count > 37 && frame[13] == 6) // ff 03 00 21, IP header, TCP header
+                        flags.Add(frame[37]);
+                    if (b == 0x7e)
+                        frame.Clear();
+                }
+            }
+            catch (IOException)
+            {
+            }
+            return flags;
+        }
+
+        [Fact]
+        public void TimedOutSendLeavesTheSemaphoreToItsHolder()
+        {
+            Lcp lcp;
+            NetworkStream wire;
+            Tcb tcb = OpenTcp(out lcp, out wire);
+            PppMC ppp = TcpIP.Instance.Ppp;
+            ppp.WaitIpSemaphore();
+            Assert.Equal(-1, TcpIP.Instance.TcpSend(tcb, new byte[1], 0, 1, 0, 100));
+            Assert.Null(TcpIP.Instance.TcpOpen(tcb.localSoc, tcb.remoteSoc, true, 100));
+            Assert.False(ppp.WaitIpSemaphore(0)); // still held here
+            ppp.ReleaseIpSemaphore();
         }
     }
 }

@@ -220,8 +220,8 @@ namespace PppNet
             {
                 if (closeTcp && !wasOpen) throw new ArgumentException
                   ("ClosePpp called with closeTcp, even if port not open " + ppp.ToString());
-                if (wasOpen & closeTcp) throw new Exception
-                  ("ClosePpp closing TCP-IP");
+                if (wasOpen & closeTcp) log.DebugFormat
+                  ("ClosePpp closing TCP-IP {0}", ppp);
 
                 if (closeTcp)
                 {

@@ -281,5 +281,31 @@ namespace Cydarel.Tests
             Assert.False(ppp.WaitIpSemaphore(0)); // still held here
             ppp.ReleaseIpSemaphore();
         }
+
+        [Fact]
+        public void DisposeClosesTheLinkAndItsConnections()
+        {
+            // TcpIP is a singleton: disposed in a domain of its own
+            AppDomain domain = AppDomain.CreateDomain("dispose", null, AppDomain.CurrentDomain.SetupInformation);
+            try
+            {
+                domain.DoCallBack(DisposeTcpIP);
+            }
+            finally
+            {
+                AppDomain.Unload(domain);
+            }
+        }
+
+        static void DisposeTcpIP()
+        {
+            typeof(TimeParameter).GetProperty("PppMcModemHangupMs").SetValue(TimeParameter.UniqueInstance, 300);
+            Lcp lcp;
+            NetworkStream wire;
+            Tcb tcb = OpenTcp(out lcp, out wire);
+            TcpIP.Instance.Dispose();
+            Assert.Equal(TcpState.Closed, tcb.State);
+            Assert.Null(TcpIP.Instance.Ppp);
+        }
     }
 }

@@ -45,7 +45,6 @@ namespace PppNet
                 sendQueue.Enqueue(tcb);
             }
             wh.Set();
-            if (tcb != null) tcb.WaitResult.Set();
         }
 
         public void Dispose()
@@ -91,6 +90,7 @@ namespace PppNet
                 {
                     result = TcpIP.Instance._SendNxt(tcb);
                     // Signals the Tcb's WaitResult once sending has finished.
+                    tcb.WaitResult.Set();
                 }
                 else
                 {

@@ -269,6 +269,16 @@ namespace Cydarel.Tests
         }
 
         [Fact]
+        public void TcpSendReturnsOnceTheDataIsSent()
+        {
+            Lcp lcp;
+            NetworkStream wire;
+            Tcb tcb = Established(out lcp, out wire);
+            Assert.Equal(3, TcpIP.Instance.TcpSend(tcb, Encoding.ASCII.GetBytes("GET"), 0, 3, 0, 1000));
+            Assert.Equal(tcb.sndIss + 1 + 3, tcb.sndNxt);
+        }
+
+        [Fact]
         public void TimedOutSendLeavesTheSemaphoreToItsHolder()
         {
             Lcp lcp;

@@ -859,6 +859,7 @@ namespace PppNet
                             tcb.State = TcpState.Established;
                             RcvBufInit(tcb, seq);
                             RcvBuf(tcb, data, offset, length, seq);
+                            tcb.flags = TcpFlags.TcpAck;
                             SendNxt(tcb);
                         }
                         else

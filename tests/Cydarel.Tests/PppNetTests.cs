@@ -269,6 +269,15 @@ namespace Cydarel.Tests
         }
 
         [Fact]
+        public void ActiveOpenAcknowledgesTheSynAck()
+        {
+            Lcp lcp;
+            NetworkStream wire;
+            Established(out lcp, out wire);
+            Assert.Equal(new List<int> { 0x02, 0x10 }, SentFlags(wire)); // SYN, then the handshake's ACK
+        }
+
+        [Fact]
         public void TcpSendReturnsOnceTheDataIsSent()
         {
             Lcp lcp;

@@ -843,7 +843,7 @@ namespace PppNet
                             || (ack > tcb.sndNxt)) break;
                     }
 
-                    if ((tcb.flags & TcpFlags.TcpRst) == TcpFlags.TcpRst) 
+                    if ((segFlags & TcpFlags.TcpRst) == TcpFlags.TcpRst) 
                     {
                         TcbFree(tcb);
                     }

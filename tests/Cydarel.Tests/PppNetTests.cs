@@ -278,6 +278,16 @@ namespace Cydarel.Tests
         }
 
         [Fact]
+        public void ResetAnsweringTheSynClosesTheConnection()
+        {
+            Lcp lcp;
+            NetworkStream wire;
+            Tcb tcb = OpenTcp(out lcp, out wire);
+            Arrive(lcp, tcb, 0, tcb.sndIss + 1, 0x14, ""); // RST, ACK: port closed
+            Assert.Equal(TcpState.Closed, tcb.State);
+        }
+
+        [Fact]
         public void TcpSendReturnsOnceTheDataIsSent()
         {
             Lcp lcp;

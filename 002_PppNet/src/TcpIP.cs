@@ -678,7 +678,7 @@ namespace PppNet
             // Wi is write index
             int wi = tcb.rcvBuf.wi;		
             // Header length from the data offset field, in bytes
-            int hdrLen = 24;
+            int hdrLen = (data[offset + 12] & 0xF0) >> 2;
             if ((length -= hdrLen) > 0)
             {
                 int index = tcb.rcvBuf.seq + wi - seq;

@@ -1,6 +1,6 @@
 // Stand-in for the MasterID unit behind the serial line: TCP server on port 80 over the PPP link,
 // several connections at once, keyed by the client's port. Every segment has a 24-byte header
-// (PppNet's TcpIP.RcvBuf skips 24 bytes); data segments carry at most 1400 bytes within the
+// (one option word of zeros); data segments carry at most 1400 bytes within the
 // client's window; the FIN goes alone once the whole answer is acknowledged.
 using System;
 using System.Collections.Generic;

@@ -288,6 +288,18 @@ namespace Cydarel.Tests
         }
 
         [Fact]
+        public void DataAfterATwentyByteHeaderIsReceivedWhole()
+        {
+            Lcp lcp;
+            NetworkStream wire;
+            Tcb tcb = Established(out lcp, out wire);
+            Arrive(lcp, tcb, 5001, tcb.sndIss + 1, 0x18, "hello");
+            byte[] buffer = new byte[16];
+            int n = TcpIP.Instance.TcpReceive(tcb, buffer, 0, buffer.Length);
+            Assert.Equal("hello", Encoding.ASCII.GetString(buffer, 0, Math.Max(n, 0)));
+        }
+
+        [Fact]
         public void TcpSendReturnsOnceTheDataIsSent()
         {
             Lcp lcp;

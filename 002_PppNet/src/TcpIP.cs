@@ -898,7 +898,7 @@ namespace PppNet
                         RcvBuf(tcb, data, offset, length, seq);
                         if ((segFlags & TcpFlags.TcpFin) == TcpFlags.TcpFin) 
                         {
-                            tcb.rcvNxt = seq + 1;
+                            tcb.rcvNxt++;
                             tcb.State = TcpState.CloseWait;
                         }
                         tcb.flags = TcpFlags.TcpAck;

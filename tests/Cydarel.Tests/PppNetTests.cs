@@ -300,6 +300,16 @@ namespace Cydarel.Tests
         }
 
         [Fact]
+        public void FinAfterDataIsAcknowledgedAfterTheData()
+        {
+            Lcp lcp;
+            NetworkStream wire;
+            Tcb tcb = Established(out lcp, out wire);
+            Arrive(lcp, tcb, 5001, tcb.sndIss + 1, 0x19, "bye", 24); // FIN, PSH, ACK
+            Assert.Equal(5001 + 3 + 1, tcb.rcvNxt);
+        }
+
+        [Fact]
         public void TcpSendReturnsOnceTheDataIsSent()
         {
             Lcp lcp;

@@ -923,7 +923,8 @@ namespace PppNet
                     {
                         tcb.rcvNxt = seq + 1;
                         tcb.flags = TcpFlags.TcpAck;
-                        tcb.State = TcpState.Closing;
+                        tcb.State = TcpState.TimeWait;
+                        tcb.timeout = timeMs + 200;
 
                         Send(tcb, new Byte[] {}, 0); 
                     }
@@ -934,7 +935,8 @@ namespace PppNet
                 {
                     if ((segFlags & TcpFlags.TcpAck) == TcpFlags.TcpAck)
                     {
-                        tcb.State = TcpState.Closing;
+                        tcb.State = TcpState.TimeWait;
+                        tcb.timeout = timeMs + 200;
 
                     }
 

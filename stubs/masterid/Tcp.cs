@@ -154,7 +154,7 @@ namespace MasterId
             {
                 if (c.ClientClosedFirst)
                 {
-                    Send(c, Ack, c.SndNxt, null, 0, 0); // the client waits in CLOSING for one more
+                    Send(c, Ack, c.SndNxt, null, 0, 0); // once more; the client, in TIME-WAIT, ignores it
                 }
                 conns.Remove(c.Port);
             }

@@ -310,6 +310,19 @@ namespace Cydarel.Tests
         }
 
         [Fact]
+        public void ClosedConnectionIsFreedAfterTheUnitsFin()
+        {
+            Lcp lcp;
+            NetworkStream wire;
+            Tcb tcb = Established(out lcp, out wire);
+            TcpIP.Instance.TcpClose(tcb); // FIN-WAIT-1
+            Arrive(lcp, tcb, 5001, tcb.sndNxt + 1, 0x10, ""); // FIN-WAIT-2
+            Arrive(lcp, tcb, 5001, tcb.sndNxt + 1, 0x11, ""); // the unit's FIN
+            TcpIP.Instance.TcpTimerPoll(1000);
+            Assert.Equal(TcpState.Closed, tcb.State);
+        }
+
+        [Fact]
         public void TcpSendReturnsOnceTheDataIsSent()
         {
             Lcp lcp;

@@ -447,7 +447,7 @@ namespace PppNet
 
             lock (tcbTable)
             {
-                tcbTable = new Tcb[4];
+                Array.Clear(tcbTable, 0, maxTlbCount);
             }
         }
 

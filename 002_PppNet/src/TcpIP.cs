@@ -220,8 +220,8 @@ namespace PppNet
             {
                 if (closeTcp && !wasOpen) throw new ArgumentException
                   ("ClosePpp called with closeTcp, even if port not open " + ppp.ToString());
-                if (wasOpen & closeTcp) throw new Exception
-                  ("ClosePpp closing TCP-IP");
+                if (wasOpen & closeTcp) log.DebugFormat
+                  ("ClosePpp closing TCP-IP {0}", ppp);
 
                 if (closeTcp)
                 {
@@ -447,7 +447,7 @@ namespace PppNet
 
             lock (tcbTable)
             {
-                tcbTable = new Tcb[4];
+                Array.Clear(tcbTable, 0, maxTlbCount);
             }
         }
 
@@ -677,14 +677,16 @@ namespace PppNet
             int ri = (tcb.rcvBuf.ri != 0) ? tcb.rcvBuf.ri - 1 : 11200;
             // Wi is write index
             int wi = tcb.rcvBuf.wi;		
-            if ((length -= Marshal.SizeOf(typeof(TcpHdr))) > 0)
+            // Header length from the data offset field, in bytes
+            int hdrLen = (data[offset + 12] & 0xF0) >> 2;
+            if ((length -= hdrLen) > 0)
             {
                 int index = tcb.rcvBuf.seq + wi - seq;
                 int tmp = index;
                 if ((tmp < length) && ((index >= 0)))
                 {
                     length -= tmp;
-                    offset += Marshal.SizeOf(typeof(TcpHdr)) + tmp;
+                    offset += hdrLen + tmp;
                     for (int i = 0; (i < length) && (wi != ri); i++)
                     {
                         tcb.rcvBuf.buffer[wi] = data[offset++];
@@ -829,7 +831,7 @@ namespace PppNet
                     {
                         if ((ack <= tcb.sndIss) || (ack > tcb.sndNxt))
                         {
-                            if ((tcb.flags & TcpFlags.TcpRst) != TcpFlags.TcpRst)
+                            if ((segFlags & TcpFlags.TcpRst) != TcpFlags.TcpRst)
                             {
                                 tcb.sndNxt = ack;
                                 tcb.flags = TcpFlags.TcpRst;
@@ -841,7 +843,7 @@ namespace PppNet
                             || (ack > tcb.sndNxt)) break;
                     }
 
-                    if ((tcb.flags & TcpFlags.TcpRst) == TcpFlags.TcpRst) 
+                    if ((segFlags & TcpFlags.TcpRst) == TcpFlags.TcpRst) 
                     {
                         TcbFree(tcb);
                     }
@@ -857,6 +859,7 @@ namespace PppNet
                             tcb.State = TcpState.Established;
                             RcvBufInit(tcb, seq);
                             RcvBuf(tcb, data, offset, length, seq);
+                            tcb.flags = TcpFlags.TcpAck;
                             SendNxt(tcb);
                         }
                         else
@@ -895,7 +898,7 @@ namespace PppNet
                         RcvBuf(tcb, data, offset, length, seq);
                         if ((segFlags & TcpFlags.TcpFin) == TcpFlags.TcpFin) 
                         {
-                            tcb.rcvNxt = seq + 1;
+                            tcb.rcvNxt++;
                             tcb.State = TcpState.CloseWait;
                         }
                         tcb.flags = TcpFlags.TcpAck;
@@ -920,7 +923,8 @@ namespace PppNet
                     {
                         tcb.rcvNxt = seq + 1;
                         tcb.flags = TcpFlags.TcpAck;
-                        tcb.State = TcpState.Closing;
+                        tcb.State = TcpState.TimeWait;
+                        tcb.timeout = timeMs + 200;
 
                         Send(tcb, new Byte[] {}, 0); 
                     }
@@ -1103,9 +1107,10 @@ namespace PppNet
         internal Tcb TcpOpen(Socket local, Socket remote, bool active, int timeout)
         {
             Tcb tcb;
+            bool semaphoreTaken = false;
             try
             {
-                if (!ppp.WaitIpSemaphore(timeout))
+                if (!(semaphoreTaken = ppp.WaitIpSemaphore(timeout)))
                 {
                     tcb = null;
                 }
@@ -1131,7 +1136,7 @@ namespace PppNet
             }
             finally
             {
-                ppp.ReleaseIpSemaphore();
+                if (semaphoreTaken) ppp.ReleaseIpSemaphore();
             }
             return tcb;
         }
@@ -1150,6 +1155,7 @@ namespace PppNet
             int opt, int timeout)
         {
             int ret;
+            bool semaphoreTaken = false;
             if (tcb == null)
             {
                 log.Error("Empty tcb");
@@ -1157,7 +1163,7 @@ namespace PppNet
             }
             try
             {
-                if (ppp.WaitIpSemaphore(timeout))
+                if (semaphoreTaken = ppp.WaitIpSemaphore(timeout))
                 {
                     switch (tcb.State) 
                     {
@@ -1231,7 +1237,7 @@ namespace PppNet
             }
             finally
             {
-                ppp.ReleaseIpSemaphore();
+                if (semaphoreTaken) ppp.ReleaseIpSemaphore();
             }
             return ret;
         }

@@ -1,6 +1,6 @@
 // Stand-in for the MasterID unit behind the serial line: TCP server on port 80 over the PPP link,
 // several connections at once, keyed by the client's port. Every segment has a 24-byte header
-// (PppNet's TcpIP.RcvBuf skips 24 bytes); data segments carry at most 1400 bytes within the
+// (one option word of zeros); data segments carry at most 1400 bytes within the
 // client's window; the FIN goes alone once the whole answer is acknowledged.
 using System;
 using System.Collections.Generic;
@@ -154,7 +154,7 @@ namespace MasterId
             {
                 if (c.ClientClosedFirst)
                 {
-                    Send(c, Ack, c.SndNxt, null, 0, 0); // the client waits in CLOSING for one more
+                    Send(c, Ack, c.SndNxt, null, 0, 0); // once more; the client, in TIME-WAIT, ignores it
                 }
                 conns.Remove(c.Port);
             }

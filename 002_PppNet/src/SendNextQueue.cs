@@ -45,6 +45,8 @@ namespace PppNet
                 sendQueue.Enqueue(tcb);
             }
             wh.Set();
+            // Signals the Tcb's WaitResult once it is queued, not when sending has finished.
+            if (tcb != null) tcb.WaitResult.Set();
         }
 
         public void Dispose()
@@ -89,8 +91,7 @@ namespace PppNet
                 if (tcb != null)
                 {
                     result = TcpIP.Instance._SendNxt(tcb);
-                    // Signals the Tcb's WaitResult once sending has finished.
-                    tcb.WaitResult.Set();
+                    
                 }
                 else
                 {

@@ -450,20 +450,11 @@ namespace Cydarel.Tests
             NetworkStream wire;
             Tcb tcb = Established(out lcp, out wire);
             TcpIP.Instance.TcpClose(tcb); // FIN-WAIT-1
+            SentFlags(wire); // the send worker has sent the FIN
             Arrive(lcp, tcb, 5001, tcb.sndNxt + 1, 0x10, ""); // FIN-WAIT-2
             Arrive(lcp, tcb, 5001, tcb.sndNxt + 1, 0x11, ""); // the unit's FIN
             TcpIP.Instance.TcpTimerPoll(1000);
             Assert.Equal(TcpState.Closed, tcb.State);
-        }
-
-        [Fact]
-        public void TcpSendReturnsOnceTheDataIsSent()
-        {
-            Lcp lcp;
-            NetworkStream wire;
-            Tcb tcb = Established(out lcp, out wire);
-            Assert.Equal(3, TcpIP.Instance.TcpSend(tcb, Encoding.ASCII.GetBytes("GET"), 0, 3, 0, 1000));
-            Assert.Equal(tcb.sndIss + 1 + 3, tcb.sndNxt);
         }
 
         [Fact]

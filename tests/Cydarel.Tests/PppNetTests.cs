@@ -194,10 +194,10 @@ namespace Cydarel.Tests
             TcpIP.Instance.LayerUp(IPAddress.Parse("127.0.1.2"), IPAddress.Parse("127.0.1.1"));
             try
             {
-                var http = new HttpClient(new Uri("http://127.0.1.1/mid.html?id=7"), "GET", new System.Collections.Generic.Dictionary<string, string>(), TcpIP.Instance);
+                var http = new HttpClient(new Uri("http://127.0.1.1/mid.html?id=7"), "GET", new Dictionary<string, string>(), TcpIP.Instance);
                 // the link is not up, so the request waits in the send buffer
                 var tcb = (Tcb)typeof(HttpClient).GetField("tcb", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(http);
-                Assert.StartsWith("GET /mid.html?id=7 HTTP/1.1\r\n", System.Text.Encoding.ASCII.GetString(tcb.sndBuf.buffer, 0, tcb.sndBuf.wi));
+                Assert.StartsWith("GET /mid.html?id=7 HTTP/1.1\r\n", Encoding.ASCII.GetString(tcb.sndBuf.buffer, 0, tcb.sndBuf.wi));
             }
             finally
             {
@@ -238,12 +238,10 @@ namespace Cydarel.Tests
                 port.ReceiveTimeout = 5000;
                 foreach (byte b in Frame(lcp, new byte[] { 0xff, 0x03, 0x80, 0x57, 1, 1, 0, 4 })) // IPv6CP
                     lcp.PppReceive(b);
-                var frame = new MemoryStream();
-                var s = port.GetStream();
-                for (int b = s.ReadByte(); frame.Length < 10 || b != PppMC.PppFlag; b = s.ReadByte())
-                    if (b != PppMC.PppFlag)
-                        frame.WriteByte((byte)(b == PppMC.PppEsc ? s.ReadByte() ^ PppMC.PppXor : b));
-                byte[] f = frame.ToArray();
+                byte[] f;
+                do
+                    f = ReadFrame(port.GetStream());
+                while (f.Length < 10);
                 Assert.Equal(new byte[] { 0xc0, 0x21, 8 }, new[] { f[2], f[3], f[4] });
                 Assert.Equal(new byte[] { 0x80, 0x57 }, new[] { f[8], f[9] });
             }
@@ -275,7 +273,7 @@ namespace Cydarel.Tests
             try
             {
                 Environment.CurrentDirectory = dir;
-                byte[] buffer = System.Text.Encoding.ASCII.GetBytes("no header here\r\n\r\nnext");
+                byte[] buffer = Encoding.ASCII.GetBytes("no header here\r\n\r\nnext");
                 Utils.FileWithoutHeader(buffer, 0, 14);
                 // no separator within the 14 bytes: dumped whole
                 Assert.Equal("no header here", File.ReadAllText(Directory.GetFiles(dir)[0]));
@@ -286,7 +284,6 @@ namespace Cydarel.Tests
                 Directory.Delete(dir, true);
             }
         }
-    
 
         [Fact]
         public void SerialItemsWhileTheQueueIsDisposedAreDropped()
@@ -378,23 +375,29 @@ namespace Cydarel.Tests
                 lcp.PppReceive(b);
         }
 
+        /// <summary>The bytes up to the next flag, unescaped; null at the end of the stream.</summary>
+        static byte[] ReadFrame(Stream wire)
+        {
+            var frame = new MemoryStream();
+            for (int b; (b = wire.ReadByte()) != PppMC.PppFlag; )
+            {
+                if (b < 0)
+                    return null;
+                frame.WriteByte((byte)(b == PppMC.PppEsc ? wire.ReadByte() ^ PppMC.PppXor : b));
+            }
+            return frame.ToArray();
+        }
+
         /// <summary>The TCP flags of the segments the PC sent, read until the wire is quiet.</summary>
         static List<int> SentFlags(NetworkStream wire)
         {
             var flags = new List<int>();
-            var frame = new List<byte>();
             wire.ReadTimeout = 500;
             try
             {
-                for (int b; (b = wire.ReadByte()) >= 0; )
-                {
-                    if (b != 0x7e)
-                        frame.Add((byte)(b == 0x7d ? wire.ReadByte() ^ 0x20 : b));
-                    else if (frame.Count > 37 && frame[13] == 6) // ff 03 00 21, IP header, TCP header
+                for (byte[] frame; (frame = ReadFrame(wire)) != null; )
+                    if (frame.Length > 37 && frame[13] == 6) // ff 03 00 21, IP header, TCP header
                         flags.Add(frame[37]);
-                    if (b == 0x7e)
-                        frame.Clear();
-                }
             }
             catch (IOException)
             {

@@ -19,7 +19,7 @@ namespace PppNet
           (typeof(TcpIP));
         
         private static readonly TcpIP instance = new TcpIP();
-        private const int maxTlbCount = 4;
+        private const int maxTcbCount = 4;
 
         private IPAddress local;
         private IPAddress remote;
@@ -67,7 +67,7 @@ namespace PppNet
         private TcpIP()
         {
             tcpIPUp = new AutoResetEvent(false);
-            tcbTable = new Tcb[maxTlbCount];
+            tcbTable = new Tcb[maxTcbCount];
             
             sendNextQueue = new SendNextQueue();
             started = DateTime.Now;
@@ -229,7 +229,7 @@ namespace PppNet
                     {
                         if (tcbTable != null)
                         {
-                            for (int i = 0; i < maxTlbCount; i++)
+                            for (int i = 0; i < maxTcbCount; i++)
                             {
                                 if ((tcbTable[i] != null) &&
                                   (tcbTable[i].State != TcpState.Closed))
@@ -276,7 +276,7 @@ namespace PppNet
         /// </summary>
         /// <param name="portName">name of port to use</param>
         /// <param name="baud">Baudrate for port</param>
-        public void OpenPpp_REMOVE_THISsdfsdf(string portName, int baud)
+        public void OpenPpp(string portName, int baud)
         {
             log.DebugFormat("TcpIp.OpenPpp portname={0} baud={1}",portName, baud);
             if (enabled || ppp != null)
@@ -312,7 +312,7 @@ namespace PppNet
         } 
         #endregion // public met/prop
 
-        #region internal A
+        #region internal
         /// <summary>
         /// Find Tcb using port number
         /// </summary>
@@ -325,7 +325,7 @@ namespace PppNet
             {
                 lock (tcbTable)
                 {
-                    for (int handle = 0; handle < maxTlbCount; handle++)
+                    for (int handle = 0; handle < maxTcbCount; handle++)
                     {
                         if ((tcbTable[handle] != null) &&
                           (tcbTable[handle].localSoc.port == port))
@@ -372,12 +372,12 @@ namespace PppNet
             {
                 int cnt = 0;
                 // find empty in table
-                while (cnt < maxTlbCount)
+                while (cnt < maxTcbCount)
                 {
                     if (tcbTable[cnt] == null) break;
                     cnt++;
                 }
-                if (cnt < maxTlbCount)
+                if (cnt < maxTcbCount)
                 {
                     tcb = new Tcb(port, ip, cnt);
                     tcbTable[cnt] = tcb;
@@ -404,10 +404,10 @@ namespace PppNet
             tcb.Dispose();
         }
 
-        #endregion // internal A
+        #endregion // internal
 
 
-        #region Diagnostics  A
+        #region Diagnostics
 
         /// <summary>
         /// ToString
@@ -420,7 +420,7 @@ namespace PppNet
             sw.WriteLine("TCB table, tcp {0}", (enabled) ? "enabled" : "not enabled");
             if (tcbTable != null)
             {
-                for (int i = 0; i < maxTlbCount; i++)
+                for (int i = 0; i < maxTcbCount; i++)
                 {
                     if (tcbTable[i] != null)
                         sw.WriteLine("{0}:{1} State={2}", i, 
@@ -430,9 +430,9 @@ namespace PppNet
             return sw.ToString();
         }
 
-        #endregion // Diagnostics  A
+        #endregion // Diagnostics
 
-        #region Send A
+        #region Send
         /// <summary>
         /// Used to bind local and remote address
         /// </summary>
@@ -447,7 +447,7 @@ namespace PppNet
 
             lock (tcbTable)
             {
-                Array.Clear(tcbTable, 0, maxTlbCount);
+                Array.Clear(tcbTable, 0, maxTcbCount);
             }
         }
 
@@ -972,10 +972,10 @@ namespace PppNet
         internal void TcpPollSend()
         {
 
-            for (int i = 0; i < maxTlbCount; i++)
+            for (int i = 0; i < maxTcbCount; i++)
             {   
                 Tcb tcb = tcbTable[pollIx];
-                if (++pollIx >= maxTlbCount) pollIx = 0;
+                if (++pollIx >= maxTcbCount) pollIx = 0;
                 if (tcb != null)
                 {
                     switch (tcb.State)
@@ -1003,7 +1003,7 @@ namespace PppNet
                 // Just increment timer var.
                 timeMs += time;
 
-                for (int i = 0; i < maxTlbCount; i++)
+                for (int i = 0; i < maxTcbCount; i++)
                 {
                     Tcb tcb = tcbTable[i];
                     if (tcb != null)
@@ -1059,9 +1059,9 @@ namespace PppNet
             }
         }
 
-        #endregion // Send A
+        #endregion // Send
 
-        #region Recieve A
+        #region Receive
 
         internal void TcpClose(Tcb tcb)
         {
@@ -1313,7 +1313,7 @@ namespace PppNet
             }
             return ret;
         }
-        #endregion // Recieve A
+        #endregion // Receive
 
     }
 }

@@ -288,7 +288,7 @@ namespace PppNet
             Ppp = PppMC.ConnectMasterID(portName, baud, false, false);
             if (ppp != null) 
             {
-                tcbTable = new Tcb[4];
+                tcbTable = new Tcb[maxTcbCount];
                 sendNextQueue = new SendNextQueue();
                 log.DebugFormat("IcpIp.OpenPpp(): sendNextQueue constructed {0}", ppp);
 
@@ -473,7 +473,7 @@ namespace PppNet
             TcpPseudoHdr pseudohdr = new TcpPseudoHdr();
             int wndLen = (tcb.sndWnd - (tcb.sndNxt - tcb.sndUna));
             if (wndLen < 0) wndLen = 0;
-            if (wndLen > 1400) wndLen = 1400;
+            if (wndLen > TcpBuf.MaxLen) wndLen = TcpBuf.MaxLen;
             if (length > wndLen) length = wndLen;
 
             // Create headers and insert all relevant information into these
@@ -481,7 +481,7 @@ namespace PppNet
             pseudohdr.src.u32 = tcb.localSoc.ip;
             pseudohdr.dst.u32 = tcb.remoteSoc.ip;
             pseudohdr.zero = 0;
-            pseudohdr.protocol = 6; // TCP
+            pseudohdr.protocol = (byte)IPProtocolId.Tcp;
             unsafe
             {
                 // set pseudo tcp length, big endian
@@ -573,10 +573,8 @@ namespace PppNet
             // New DATA for sending
             int segLen = tcb.sndBuf.seq + tcb.sndBuf.wi - tcb.sndNxt;
             // Send as much we can (window and timeholdoff)
-            if ((segLen > 0) && (segLen < 11201)) 
+            if ((segLen > 0) && (segLen < TcpBuf.BufSize)) 
             {
-                // 11201 = sndBuf.buffer.Length
-                
                 // Ri is Read index to data to send
                 int ri;		
 
@@ -584,8 +582,8 @@ namespace PppNet
                     ri = tcb.sndBuf.wi - segLen;
                 else 
                 {
-                    ri = tcb.sndBuf.wi + 11201 - segLen;
-                    segLen = 11201 - ri;
+                    ri = tcb.sndBuf.wi + TcpBuf.BufSize - segLen;
+                    segLen = TcpBuf.BufSize - ri;
                 }
 
                 if ((tcb.flags == TcpFlags.None) && 
@@ -609,7 +607,7 @@ namespace PppNet
                 {
                     tcb.sndNxt += segLen;
                     ri += segLen;
-                    if (ri >= 11201) ri -= 11201;
+                    if (ri >= TcpBuf.BufSize) ri -= TcpBuf.BufSize;
                     tcb.sndBuf.ri = ri;
                     tcb.timeout = timeMs + 500;
                 }
@@ -691,10 +689,10 @@ namespace PppNet
                     {
                         tcb.rcvBuf.buffer[wi] = data[offset++];
                         wi++;
-                        if (wi >= 11201)
+                        if (wi >= TcpBuf.BufSize)
                         {
                             wi = 0;
-                            tcb.rcvBuf.seq += 11201;
+                            tcb.rcvBuf.seq += TcpBuf.BufSize;
                         }
                     }
 
@@ -702,7 +700,7 @@ namespace PppNet
                     tcb.rcvNxt = tcb.rcvBuf.seq + wi;
                 }
             }
-            tcb.rcvWnd = (ri > wi) ? (ri - wi) : (11201 + ri - wi);
+            tcb.rcvWnd = (ri > wi) ? (ri - wi) : (TcpBuf.BufSize + ri - wi);
         }
 
         internal uint TcpGetIss()
@@ -741,8 +739,8 @@ namespace PppNet
             }
 
             // clear checksum in buffer
-            data[offset + 16] = 0;
-            data[offset + 16 + 1] = 0;
+            data[offset + TcpHdr.chksumPlace] = 0;
+            data[offset + TcpHdr.chksumPlace + 1] = 0;
 
             uint calcChecksum = 0;
             unsafe
@@ -1198,13 +1196,13 @@ namespace PppNet
                             }
                             // wrap around is necessary
                             int copy;
-                            if ((wi + length) >= 11201) 
+                            if ((wi + length) >= TcpBuf.BufSize) 
                             {
-                                copy = 11201 - wi;
+                                copy = TcpBuf.BufSize - wi;
                                 Array.Copy(buffer, offset,
                                   tcb.sndBuf.buffer, wi, copy);
                                 wi = 0;
-                                tcb.sndBuf.seq += 11201;
+                                tcb.sndBuf.seq += TcpBuf.BufSize;
                             }
                             else copy = 0;
                             if (length > copy) 
@@ -1216,10 +1214,10 @@ namespace PppNet
                                {
                                 if ((opt & TcpOptLazySend) == TcpOptLazySend)
                                 {
-                                    int i = (tcb.sndBuf.wi - tcb.sndBuf.ri + 11201) % 11201;
+                                    int i = (tcb.sndBuf.wi - tcb.sndBuf.ri + TcpBuf.BufSize) % TcpBuf.BufSize;
                                     log.DebugFormat("TcpSend, tcb {0} LAZY SEND {1} bytes", tcb, i);
                                     
-                                    if (i < 1400){ ret = length; break; }
+                                    if (i < TcpBuf.MaxLen){ ret = length; break; }
                                 }
                                 // Send if needed
                                 SendNxt(tcb);
@@ -1273,7 +1271,7 @@ namespace PppNet
                     // get rectv ri
                     int ri = tcb.rcvBuf.ri;	
                     int tmp = wi - ri;
-                    if (tmp < 0) tmp += 11201;
+                    if (tmp < 0) tmp += TcpBuf.BufSize;
                     if (tmp > length) tmp = length;
                     if (tmp <= 0)
                     {
@@ -1281,16 +1279,16 @@ namespace PppNet
                     }
                     else
                     {
-                        int last = (ri + tmp) % 11201;
+                        int last = (ri + tmp) % TcpBuf.BufSize;
                         while (ri != last)
                         {
                             buffer[offset++] = tcb.rcvBuf.buffer[ri];
                             ri++;
-                            if (ri >= 11201) ri = 0;
+                            if (ri >= TcpBuf.BufSize) ri = 0;
                         }
 
                         tcb.rcvBuf.ri = ri;
-                        int rvw = ((ri > wi) ? (ri - wi) : (11201 + ri - wi)) - 1;
+                        int rvw = ((ri > wi) ? (ri - wi) : (TcpBuf.BufSize + ri - wi)) - 1;
                         int rcvw = tcb.rcvWnd;
                         tcb.rcvWnd = rvw;
                         if ((rcvw == 0) && (rvw != 0)) 

@@ -873,7 +873,7 @@ namespace PppNet
 			fcs ^= 0xFFFF;
 
 			/* Send the packet */
-			int mru = 1500;
+			int mru = PppMC.PppMaxData;
 
 			int index = txBufferWi + localLength;
 
@@ -918,16 +918,15 @@ namespace PppNet
 
 				switch (protocol)
 				{
-					// 0x8021 is the IPCP protocol number.
-					case 0x8021:
+					case PppMC.PppIpcp:
 						ppp.IpV4ProcessIpcp();
 						break;
 
-					case (int)PppMC.PppIp:
+					case PppMC.PppIp:
 						ppp.IPv4Response();
 						break;
 
-					case (int)PppMC.PppLcp:
+					case PppMC.PppLcp:
 						PppProcessLcp();
 						break;
 

@@ -13,17 +13,17 @@ namespace PppNet
       Nop,
 
       /// <summary>
-      /// Send-Terminate-Ack
+      /// Restart option (RFC 1661, Open event)
       /// </summary>
       Res,
 
       /// <summary>
-      /// Send-Code-Reject
+      /// Passive option (RFC 1661, Stopped state)
       /// </summary>
       Pas,
 
       /// <summary>
-      /// this-Layer-Up, to-Layer-Down
+      /// Crossed connection (RFC 1661, RCA event)
       /// </summary>
       Cro,
 

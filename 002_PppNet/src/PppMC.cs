@@ -443,7 +443,7 @@ namespace PppNet {
 
     internal void DoHangup(object data) {
       string[] portString = ((string)data).Split(new char[] { '/' });
-      bool init = portString[0] == "yes" ? true : false;
+      bool init = portString[0] == "yes";
       int timeout = Int32.Parse(portString[1]);
       int hangupTest = 0;
       log.DebugFormat("DoHangup(): ModemHangup on {0}, timeout {1}, lcp state {2}, init {3}",
@@ -1148,8 +1148,8 @@ namespace PppNet {
       string[] portString = ((string)data).Split(new char[]{'/'});
       string port = portString[0];
       int speed = Int32.Parse(portString[1]);
-      bool autodetect = portString[2].ToLower() == "true" ? true : false;
-      bool powerup = portString[3].ToLower() == "true" ? true : false;
+      bool autodetect = portString[2].ToLower() == "true";
+      bool powerup = portString[3].ToLower() == "true";
       try {
         log.DebugFormat("PppMC.DoMasterIDDetect() thread START - port='{0}'; speed={1}; autod={2}; powerup={3}", port, speed, autodetect, powerup);
         PppMC newDevice = new PppMC();
@@ -1370,12 +1370,12 @@ namespace PppNet {
         return;
       }
       IPv4Hdr ipv4 = (IPv4Hdr)RxDataAsStruct(typeof(IPv4Hdr));
-      int ipv4Length = (((int)ipv4.verLen) & 0xf) << 2;
+      int ipv4Length = (ipv4.verLen & 0xf) << 2;
       if (ipv4Length < hdrlen || rxData + ipv4Length > rxBuffer.Length) {
         log.ErrorFormat("IPv4 header length {0} invalid", ipv4Length);
         return;
       }
-      ushort chkSum = (ushort)((((int)ipv4.chkSum.u8[0]) << 8) + ipv4.chkSum.u8[1]);
+      ushort chkSum = (ushort)((ipv4.chkSum.u8[0] << 8) + ipv4.chkSum.u8[1]);
       rxBuffer[rxData+10] = 0;
       rxBuffer[rxData+11] = 0;
       ushort calcChecksum = InChksum(rxBuffer, rxData, ipv4Length);
@@ -1383,7 +1383,7 @@ namespace PppNet {
         log.ErrorFormat("checksum {0:X} differ from calculated {1:X}",chkSum, calcChecksum);
         return;
       }
-      ushort len = (ushort)((((int)ipv4.lenTot.u8[0]) << 8) + ipv4.lenTot.u8[1]);
+      ushort len = (ushort)((ipv4.lenTot.u8[0] << 8) + ipv4.lenTot.u8[1]);
       if (len < ipv4Length || rxData + len > rxBuffer.Length) {
         log.ErrorFormat("IPv4 total length {0} invalid", len);
         return;
@@ -1407,7 +1407,7 @@ namespace PppNet {
 
     private unsafe void IcmpV4Resp(IcmpV4Hdr icmpv, int length){
       MPData mpData = new MPData();
-      ushort chksum = (ushort)((((int)icmpv.chksum.u8[0]) << 8) + icmpv.chksum.u8[1]);
+      ushort chksum = (ushort)((icmpv.chksum.u8[0] << 8) + icmpv.chksum.u8[1]);
       icmpv.chksum.u8[1] = icmpv.chksum.u8[0] = 0;
       ushort calcChksum = InChksum(icmpv, length);
       if (chksum != calcChksum) {
@@ -1471,7 +1471,7 @@ namespace PppNet {
       }
       mpData.Add(xhdr);
       mpData.Add(ipcp);
-      lcp.PppSendPacket(PppNet.PppMC.PppIpcp, mpData);
+      lcp.PppSendPacket(PppIpcp, mpData);
     }
 
     internal unsafe void IPv4Send(IPProtocolId protocol, IPAddress src, IPAddress dst, MPData mpData) {
@@ -1496,7 +1496,7 @@ namespace PppNet {
       ipv4.chkSum.u8[0] = (byte)(internetHeaderChksum >> 8);
       ipv4.chkSum.u8[1] = (byte)(internetHeaderChksum & 0xff);
       mpData.Insert(ipv4);
-      lcp.PppSendPacket(PppNet.PppMC.PppIp, mpData);
+      lcp.PppSendPacket(PppIp, mpData);
     }
 
 

@@ -505,7 +505,7 @@ namespace PppNet
                 tcphdr.ackNumber.u8[2] = (byte)(ackN >> 8);
                 tcphdr.ackNumber.u8[3] = (byte)ackN;
 
-                tcphdr.offset = (byte)(((byte)Marshal.SizeOf(tcphdr) * 4) & 0xF0);
+                tcphdr.offset = (byte)((Marshal.SizeOf(tcphdr) * 4) & 0xF0);
                 int flags = (int)tcb.flags;
                 tcphdr.flags = (byte)(flags & 0x3F);
                 tcphdr.window.u8[0] = (byte)(tcb.rcvWnd >> 8);

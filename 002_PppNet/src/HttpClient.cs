@@ -61,7 +61,7 @@ namespace PppNet
             }
         }
 
-        double ieVersion = 11.0;  // default
+        double ieVersion = DEFAULT_IEVERSION;
 
         public HttpClient(
             Uri url,

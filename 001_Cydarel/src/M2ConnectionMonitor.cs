@@ -282,12 +282,11 @@ namespace Cydarel
         /// </summary>
         private void OnHtmlHeaderReceived(int stat) // step 3.05
         {
-            int status = stat;
-            log.DebugFormat("M2ConnectionMonitor: HTML header received. stat={0}", status);
+            log.DebugFormat("M2ConnectionMonitor: HTML header received. stat={0}", stat);
             _HttpGetFailedCounter = 0;
             _connected = true;
             // Only 200 and 503 have meaning; every other code, redirects too, maps to Error.
-            switch (status)
+            switch (stat)
             {
                 case 200:
                     _httpState = HttpState.OK;

@@ -201,7 +201,7 @@ namespace Cydarel
       {
         return;
       }
-      var filename = WriteResultLog(response);
+      WriteResultLog(response);
     }
 
     /// <summary>
@@ -216,7 +216,7 @@ namespace Cydarel
       }
       // The exception message goes through the same response parser, so it appears only if it has
       // the " id=" item form.
-      var filename = WriteResultLog(ex.Message);
+      WriteResultLog(ex.Message);
     }
     #region xml templates and other constants
     const string LogSchemaName = "http://esw.vendor.example/loggedproductinfo/1_4";

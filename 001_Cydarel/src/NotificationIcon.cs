@@ -173,7 +173,7 @@ namespace Cydarel
         {
             List<string> comport_names = PppMC.GetComPortList();
             // One slot more than the ports, for the Autodetect entry at the end.
-            MenuItem[] comport_list = new MenuItem[comport_names.Count + 1]; ;
+            MenuItem[] comport_list = new MenuItem[comport_names.Count + 1];
             for (int i = 0; i < comport_names.Count; i++)
             {
                 comport_list[i] = new MenuItem(comport_names[i], new EventHandler(menuConnectClick));

@@ -453,7 +453,6 @@ namespace Cydarel
             if (downloadRequest)
             {
                 //each file received separatedly for now.
-                MasterIDPacageInfo mipi = new MasterIDPacageInfo() { };
                 // DownloadActive is cleared on every exit path below, or else progress would never
                 // be reset again.
                 this.DownloadActive = true;
@@ -712,8 +711,7 @@ namespace Cydarel
                             if (rxHeader.Ready)
                             {
                                 // rx body header received, read until content length reached
-                                int needed = 0;
-                                needed = rxHeader.ContentLength;
+                                int needed = rxHeader.ContentLength;
                                 if (needed < 0)
                                 {
                                     // somehow content length got lost?
@@ -1313,7 +1311,7 @@ namespace Cydarel
                 int sent = http.Write(buffer, offset, length);
                 if (sent < 0)
                 {
-                    throw new ConnectionException(string.Format(errorMsg, args));
+                    throw new ConnectionException(msg);
                 }
                 else if (sent == 0)
                 {

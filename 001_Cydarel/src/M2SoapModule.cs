@@ -284,7 +284,7 @@ namespace Cydarel
                                         M2Main.ConnectionMonitor.StartMonitoringAfterDelay(0);
                                         if (!M2Main.ConnectionMonitor.WaitHttpStatus(TimeParameter.UniqueInstance.MonitorMidHtmlGetMs))
                                         {
-                                            return SOAPStringStatusFail(_cmd, 211, String.Format(SoapException.MessageFormats[SoapException.SOAPerrorCode.MaidNotConnected]));
+                                            return SOAPStringStatusFail(_cmd, (int)SoapException.SOAPerrorCode.MaidNotConnected, String.Format(SoapException.MessageFormats[SoapException.SOAPerrorCode.MaidNotConnected]));
                                         }
                                         else
                                         { // passed
@@ -465,13 +465,12 @@ namespace Cydarel
                         case "config":
                             _cmd.id = SOAPCmdID.config;
 
-                            _prodtest = null;
                             _prodtest = new M2ProductionTest(node);
                             M2baf baf = new M2baf(node);
                             M2Main.BAF = baf;
                             if (baf.IsValid && !baf.CheckDropFolder())
                             {
-                                soapBody = SOAPStringStatusFail(_cmd, 999, String.Format("Folder '{0}' does not exists.", M2Main.BAF.GetDropFolder));
+                                soapBody = SOAPStringStatusFail(_cmd, (int)SoapException.SOAPerrorCode.Unspecified, String.Format("Folder '{0}' does not exists.", M2Main.BAF.GetDropFolder));
                             }
                             else
                             {
@@ -670,7 +669,7 @@ namespace Cydarel
                 catch (Exception e)
                 {
                     log.ErrorFormat("Error handling soap command {0}: {1}:{2}\r\n{3}", node.Name, e.Source, e.Message, e.StackTrace);
-                    soapBody = SOAPStringStatusFail(_cmd, 999, e.Message);
+                    soapBody = SOAPStringStatusFail(_cmd, (int)SoapException.SOAPerrorCode.Unspecified, e.Message);
                     if (_cmd.id == SOAPCmdID.config) // If config fails, then no config
                         _prodtest = null;
 
@@ -807,7 +806,7 @@ namespace Cydarel
 
                 if (String.IsNullOrEmpty(M2Main.ComPort)) // reconnect failed
                 {
-                    return SOAPStringStatusFail(_cmd, 104, String.Format(SoapException.MessageFormats[SoapException.SOAPerrorCode.CommandFail], methodnode.Name.ToLower(), "Reconnect after cancel failed."));
+                    return SOAPStringStatusFail(_cmd, (int)SoapException.SOAPerrorCode.CommandFail, String.Format(SoapException.MessageFormats[SoapException.SOAPerrorCode.CommandFail], methodnode.Name.ToLower(), "Reconnect after cancel failed."));
                 }
               }
             return SOAPStringStatusOK(_cmd);

@@ -950,7 +950,7 @@ namespace Cydarel
             }
             else
             {
-                http.IEVersion = 11;
+                http.IEVersion = PppNet.HttpClient.DEFAULT_IEVERSION;
             }
 
             requestCount++;

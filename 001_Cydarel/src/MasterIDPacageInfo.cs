@@ -56,7 +56,6 @@ namespace Cydarel
       public byte tagB;
       [FieldOffset(2)]
       public NUint16 crc16;
-      internal const int chksumPlace = 16;
       [FieldOffset(4)]
       public NUint32 partitionLength;
       [FieldOffset(8)]

@@ -149,17 +149,17 @@ namespace Cydarel
           ProductionTestBrowserProcessKeyOnOpen = xmlElementTryGetString(progElem, processElemName + "/" + processKeyOnOpenElemName);
           ProductionTestBrowserProcessKeyOnClose = xmlElementTryGetString(progElem, processElemName + "/" + processKeyOnCloseElemName);
         }
-        var ko = elem.SelectSingleNode(preferencesElemName + "/" + useSingleWindowElemName);
+        var prefNode = elem.SelectSingleNode(preferencesElemName + "/" + useSingleWindowElemName);
         bool val;
         // use-single-window defaults to true when absent, but an unparsable value counts as false;
         // terminate-on-closeui defaults to false.
-        UseSingleWindow = ko == null ? true : (Boolean.TryParse(ko.InnerText, out val) && val);
-        ko = elem.SelectSingleNode(preferencesElemName + "/" + terminateOnCloseuiElemName);
-        TerminateOnCloseui = ko == null ? false : (Boolean.TryParse(ko.InnerText, out val) && val);
-        ko = elem.SelectSingleNode(preferencesElemName + "/" + patchCfgFileElemName);
-        PatchCfgFile = ko == null ? PatchCfgFile : ko.InnerText;
-        ko = elem.SelectSingleNode(preferencesElemName + "/" + cacheCfgFileElemName);
-        CacheCfgFile = ko == null ? CacheCfgFile : ko.InnerText;
+        UseSingleWindow = prefNode == null ? true : (Boolean.TryParse(prefNode.InnerText, out val) && val);
+        prefNode = elem.SelectSingleNode(preferencesElemName + "/" + terminateOnCloseuiElemName);
+        TerminateOnCloseui = prefNode == null ? false : (Boolean.TryParse(prefNode.InnerText, out val) && val);
+        prefNode = elem.SelectSingleNode(preferencesElemName + "/" + patchCfgFileElemName);
+        PatchCfgFile = prefNode == null ? PatchCfgFile : prefNode.InnerText;
+        prefNode = elem.SelectSingleNode(preferencesElemName + "/" + cacheCfgFileElemName);
+        CacheCfgFile = prefNode == null ? CacheCfgFile : prefNode.InnerText;
         // Every child of preferences, the named ones above included, is also kept as a generic
         // Preference for lookup by name.
         foreach (XmlNode p in elem.SelectNodes(preferencesElemName + "/*"))
@@ -311,9 +311,9 @@ namespace Cydarel
       }
       XmlElement preferencesElem = doc.CreateElement(preferencesElemName);
       root.AppendChild(preferencesElem);
-      XmlElement topWindowElem = doc.CreateElement(useSingleWindowElemName);
-      preferencesElem.AppendChild(topWindowElem);
-      topWindowElem.InnerText = UseSingleWindow.ToString();
+      XmlElement useSingleWindowElem = doc.CreateElement(useSingleWindowElemName);
+      preferencesElem.AppendChild(useSingleWindowElem);
+      useSingleWindowElem.InnerText = UseSingleWindow.ToString();
       XmlElement terminateElem = doc.CreateElement(terminateOnCloseuiElemName);
       preferencesElem.AppendChild(terminateElem);
       terminateElem.InnerText = TerminateOnCloseui.ToString();

@@ -38,7 +38,7 @@ namespace Cydarel
         private int            _HttpGetFailedCounter;
         private bool           _monitoring;
         private M2MaidDownloadResponse _MaIDRsp;
-        private readonly       ManualResetEvent _httpReceivedEvent = new ManualResetEvent(false); // thread syncronization object - signalling unlike AutoResetEvent (see step 3.05)
+        private readonly       ManualResetEvent _httpReceivedEvent = new ManualResetEvent(false); // thread syncronization object - signalling unlike AutoResetEvent
         private bool           _connected = false;
         private HttpState      _httpState;
         private DateTime lastTcpPacket = DateTime.Now;
@@ -54,7 +54,7 @@ namespace Cydarel
             _httpState = HttpState.ServiceUnavailable;
             _MaIDRsp = new M2MaidDownloadResponse();
             _ppp.TcpPacketReceived += new EventHandler(OnTcpPacketReceived);
-            _ppp.HtmlHeaderReceived += new Ppp.HtmlHeaderReceivedDelegate(OnHtmlHeaderReceived); // for step 3.05
+            _ppp.HtmlHeaderReceived += new Ppp.HtmlHeaderReceivedDelegate(OnHtmlHeaderReceived);
             log.DebugFormat("M2ConnectionMonitor: Created  ppp = {0}", ppp);
         }
 
@@ -280,7 +280,7 @@ namespace Cydarel
         /// A status header proves the camera answered, so the failure count is cleared and the link
         /// marked connected whatever the code.
         /// </summary>
-        private void OnHtmlHeaderReceived(int stat) // step 3.05
+        private void OnHtmlHeaderReceived(int stat)
         {
             log.DebugFormat("M2ConnectionMonitor: HTML header received. stat={0}", stat);
             _HttpGetFailedCounter = 0;

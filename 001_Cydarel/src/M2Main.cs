@@ -159,7 +159,7 @@ namespace Cydarel
                         "config-files");
 
                     string MaidCfgFileName = "obvinor-cfg.xml";
-                    // Command line arguments - NICE TO HAVE
+                    // Command line arguments
                     for (int i = 0; i < args.Length; i++)
                     {
                         String param = args[i];

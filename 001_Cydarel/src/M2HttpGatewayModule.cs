@@ -55,12 +55,12 @@ namespace Cydarel
             bool startMonitoringOnResponse = false;
 
             string url = request.UriPath;
-            string http = req.Uri.LocalPath;
+            string path = req.Uri.LocalPath;
 
             // Keeps a trailing dot that the parsed local path drops, so the camera gets the path
             // as the client sent it.
-            if ( (url.Length > http.Length) && (url[http.Length] == '.') )
-                http = http + ".";  /* for MATLAB client, mechanism detecting extension */
+            if ( (url.Length > path.Length) && (url[path.Length] == '.') )
+                path = path + ".";  /* for MATLAB client, mechanism detecting extension */
 
             // One request at a time goes to the camera, so pauses and forwarding never interleave.
             lock (gwLock)
@@ -98,7 +98,7 @@ namespace Cydarel
                         getReq,
                         RequestStream,
                         res,
-                        M2Main.HttpServerPort, http, req.Uri.Authority, startMonitoringOnResponse);
+                        M2Main.HttpServerPort, path, req.Uri.Authority, startMonitoringOnResponse);
                 }
                 catch (Exception e)
                 {

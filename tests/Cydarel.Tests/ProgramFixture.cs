@@ -29,7 +29,7 @@ namespace Cydarel.Tests
         // tests/Cydarel.Tests/bin/<configuration>/net48/
         static readonly string Configuration = new DirectoryInfo(TestDir).Parent.Name;
         static readonly string Root = Path.GetFullPath(Path.Combine(TestDir, "..", "..", "..", "..", ".."));
-        public static readonly string ProgramDir = Path.Combine(Root, "001_Cydarel", "bin", Configuration, "net48");
+        public static readonly string ProgramDir = Path.Combine(Root, "Cydarel", "bin", Configuration, "net48");
         public static readonly string DeviceExe = Path.Combine(Root, "stubs", "masterid", "bin", Configuration, "net48", "masterid.exe");
 
         /// <param name="args">program options besides -p and -l</param>
